@@ -1,0 +1,8 @@
+namespace SaaS.Application;
+
+/// <summary>
+/// Empty class with no members; nothing in the shown code refers to it.
+/// </summary>
+public class Class1
+{
+}

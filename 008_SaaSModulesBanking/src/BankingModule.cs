@@ -1,0 +1,9 @@
+namespace SaaS.Modules.Banking;
+
+/// <summary>
+/// Holds no state, and its constructor does no work.
+/// </summary>
+public class BankingModule
+{
+    public BankingModule() { }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.Modules.Inventory
+{
+    /// <summary>
+    /// Holds no members and contributes nothing at runtime.
+    /// </summary>
+    public class InventoryModule
+    {
+    }
+}
