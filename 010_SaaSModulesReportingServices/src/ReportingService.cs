@@ -644,7 +644,7 @@ public class ReportingService : IReportingService
 
         var billsQuery = _context.PurchaseBills
             .Include(b => b.Vendor)
-            .Where(b => b.BillDate <= asOfDate && (b.Status == PurchaseBillStatus.Confirmed || b.Status == PurchaseBillStatus.PartiallyPaid) && b.BalanceDue > 0);
+            .Where(b => b.BillDate <= asOfDate && (b.Status == BillStatus.Confirmed || b.Status == BillStatus.PartiallyPaid) && b.BalanceDue > 0);
 
         if (targetBranchId.HasValue)
             billsQuery = billsQuery.Where(b => b.BranchId == targetBranchId.Value);

@@ -7,7 +7,7 @@ namespace SaaS.Application.Interfaces
     /// Persistence contract for the application layer, exposing Entity Framework Core sets so
     /// services can query without depending on the concrete context.
     /// </summary>
-    public interface IApplicationDbContext
+    public partial interface IApplicationDbContext
     {
         DbSet<Tenant> Tenants { get; }
         DbSet<SubscriptionPlan> SubscriptionPlans { get; }
