@@ -218,6 +218,12 @@ public class TenantContext : ITenantContext
 
     public bool CanAccessBranch(int branchId)
     {
+        // With no request (the desktop), the local operator works with Global/HQ access, as CurrentBranchId's null says
+        if (_httpContextAccessor.HttpContext == null)
+        {
+            return true;
+        }
+
         // Super Admin / Company Admin / Tenant Owner have global access to all branches
         if (UserRole == "SaaS Super Admin" || UserRole == "Tenant Owner" || UserRole == "Company Administrator")
         {

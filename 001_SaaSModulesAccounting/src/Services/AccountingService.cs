@@ -249,9 +249,74 @@ public class AccountingService : IAccountingService
         return true;
     }
 
-    public Task SeedStandardChartOfAccountsAsync(int tenantId, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Writes the standard five-head chart for the given tenant: header accounts take no direct
+    /// posting, and each leaf carries the code and category the services look it up by. Does
+    /// nothing when the tenant already has accounts.
+    /// </summary>
+    public async Task SeedStandardChartOfAccountsAsync(int tenantId, CancellationToken cancellationToken = default)
     {
-        return Task.CompletedTask;
+        if (await _context.Accounts.IgnoreQueryFilters().AnyAsync(a => a.TenantId == tenantId, cancellationToken))
+        {
+            return;
+        }
+
+        var currencyCode = await _context.Tenants.IgnoreQueryFilters()
+            .Where(t => t.Id == tenantId)
+            .Select(t => t.BaseCurrencyCode)
+            .FirstOrDefaultAsync(cancellationToken) ?? _tenantContext.BaseCurrencyCode;
+
+        var chart = new (string Code, string Name, AccountType Type, AccountCategory Category, AccountLevel Level, string? Parent)[]
+        {
+            ("1000", "Assets", AccountType.Asset, AccountCategory.OtherCurrentAssets, AccountLevel.FirstLevel, null),
+            ("1100", "Current Assets", AccountType.Asset, AccountCategory.OtherCurrentAssets, AccountLevel.SecondLevel, "1000"),
+            ("1110", "Cash and Bank", AccountType.Asset, AccountCategory.Cash, AccountLevel.ThirdLevel, "1100"),
+            ("1111", "Cash in Hand", AccountType.Asset, AccountCategory.Cash, AccountLevel.Detail, "1110"),
+            ("1112", "Bank Accounts", AccountType.Asset, AccountCategory.Bank, AccountLevel.Detail, "1110"),
+            ("1120", "Accounts Receivable", AccountType.Asset, AccountCategory.AccountsReceivable, AccountLevel.ThirdLevel, "1100"),
+            ("1121", "Trade Receivables", AccountType.Asset, AccountCategory.AccountsReceivable, AccountLevel.Detail, "1120"),
+            ("1130", "Inventory", AccountType.Asset, AccountCategory.Inventory, AccountLevel.ThirdLevel, "1100"),
+            ("1131", "Stock in Trade", AccountType.Asset, AccountCategory.Inventory, AccountLevel.Detail, "1130"),
+            ("2000", "Liabilities", AccountType.Liability, AccountCategory.CurrentLiability, AccountLevel.FirstLevel, null),
+            ("2100", "Current Liabilities", AccountType.Liability, AccountCategory.CurrentLiability, AccountLevel.SecondLevel, "2000"),
+            ("2110", "Accounts Payable", AccountType.Liability, AccountCategory.AccountsPayable, AccountLevel.ThirdLevel, "2100"),
+            ("2111", "Trade Payables", AccountType.Liability, AccountCategory.AccountsPayable, AccountLevel.Detail, "2110"),
+            ("2120", "Sales Tax", AccountType.Liability, AccountCategory.TaxPayable, AccountLevel.ThirdLevel, "2100"),
+            ("2121", "Sales Tax Payable", AccountType.Liability, AccountCategory.TaxPayable, AccountLevel.Detail, "2120"),
+            ("3000", "Equity", AccountType.Equity, AccountCategory.Equity, AccountLevel.FirstLevel, null),
+            ("3100", "Owner's Capital", AccountType.Equity, AccountCategory.Equity, AccountLevel.Detail, "3000"),
+            ("4000", "Revenue", AccountType.Revenue, AccountCategory.Revenue, AccountLevel.FirstLevel, null),
+            ("4100", "Sales", AccountType.Revenue, AccountCategory.Revenue, AccountLevel.SecondLevel, "4000"),
+            ("4110", "Product Sales", AccountType.Revenue, AccountCategory.Revenue, AccountLevel.Detail, "4100"),
+            ("5000", "Expenses", AccountType.Expense, AccountCategory.OperatingExpense, AccountLevel.FirstLevel, null),
+            ("5100", "Cost of Sales", AccountType.Expense, AccountCategory.CostOfSales, AccountLevel.SecondLevel, "5000"),
+            ("5110", "Cost of Goods Sold", AccountType.Expense, AccountCategory.CostOfSales, AccountLevel.Detail, "5100"),
+            ("5200", "Operating Expenses", AccountType.Expense, AccountCategory.OperatingExpense, AccountLevel.SecondLevel, "5000"),
+            ("5210", "General and Administrative Expenses", AccountType.Expense, AccountCategory.OperatingExpense, AccountLevel.Detail, "5200")
+        };
+
+        var byCode = new Dictionary<string, Account>();
+        foreach (var item in chart)
+        {
+            var account = new Account
+            {
+                TenantId = tenantId,
+                Code = item.Code,
+                Name = item.Name,
+                AccountType = item.Type,
+                AccountCategory = item.Category,
+                Level = item.Level,
+                ParentAccount = item.Parent == null ? null : byCode[item.Parent],
+                CurrencyCode = currencyCode,
+                AllowDirectPosting = item.Level == AccountLevel.Detail,
+                IsSystemAccount = true,
+                IsActive = true
+            };
+            byCode[item.Code] = account;
+            _context.Accounts.Add(account);
+        }
+
+        await _context.SaveChangesAsync(cancellationToken);
     }
 
     /// <summary>

@@ -1,0 +1,85 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SaaS.Application.Interfaces;
+using SaaS.Domain.Entities;
+using SaaS.Domain.Enums;
+using SaaS.Infrastructure.Persistence;
+using SaaS.Infrastructure.Services;
+using SaaS.Modules.Accounting.Services;
+using SaaS.Modules.Administration.Services;
+using SaaS.Modules.Banking.Services;
+using SaaS.Modules.Inventory.Services;
+using SaaS.Modules.Purchases.Services;
+using SaaS.Modules.Reporting.Services;
+using SaaS.Modules.Sales.Services;
+using SaaS.Modules.Subscriptions.Services;
+
+namespace SaaS.Infrastructure;
+
+/// <summary>
+/// The composition root: the one place that puts the program together, for the desktop and the tests alike.
+/// </summary>
+public static class DependencyInjection
+{
+    /// <summary>
+    /// Registers the database at <paramref name="databasePath"/> and every service the desktop resolves;
+    /// the licence state and Excel workbook live in the same folder.
+    /// </summary>
+    public static IServiceCollection AddSaaSApplication(this IServiceCollection services, string databasePath)
+    {
+        services.AddHttpContextAccessor();
+        services.AddScoped<ITenantContext, TenantContext>();
+        services.AddDbContext<AppDbContext>(options => options.UseSqlite($"Data Source={databasePath}"));
+        services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<AppDbContext>());
+
+        services.AddScoped<IAuditService, AuditService>();
+        services.AddScoped<ISequenceService, SequenceService>();
+
+        services.AddScoped<IAccountingService, AccountingService>();
+        services.AddScoped<IFiscalYearService, FiscalYearService>();
+        services.AddScoped<IVoucherService, VoucherService>();
+        services.AddScoped<ISalesService, SalesService>();
+        services.AddScoped<IPurchaseService, PurchaseService>();
+        services.AddScoped<IInventoryService, InventoryService>();
+        services.AddScoped<IBankingService, BankingService>();
+        services.AddScoped<IReportingService, ReportingService>();
+        services.AddScoped<ISubscriptionService, SubscriptionService>();
+        services.AddScoped<IAdministrationService, AdministrationService>();
+        return services;
+    }
+
+    /// <summary>
+    /// Creates the database when it is missing and seeds what the program needs to start: tenant 1
+    /// on the "PRO" plan with its modules, its head-office branch and the standard chart of accounts.
+    /// </summary>
+    public static async Task InitializeDatabaseAsync(this IServiceProvider services, CancellationToken cancellationToken = default)
+    {
+        using var scope = services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        await context.Database.EnsureCreatedAsync(cancellationToken);
+
+        if (!await context.Tenants.AnyAsync(t => t.Id == 1, cancellationToken))
+        {
+            var plan = new SubscriptionPlan { Code = "PRO", Name = "Professional", IsActive = true };
+            context.Tenants.Add(new Tenant
+            {
+                Id = 1,
+                Code = "DEFAULT",
+                Name = "Default Company",
+                BaseCurrencyCode = "PKR",
+                BaseCurrencySymbol = "₨",
+                TimeZone = "Pakistan Standard Time",
+                Status = TenantStatus.Active,
+                SubscriptionPlan = plan,
+                ThemePreset = "theme-corporate",
+                Modules = new[] { "Core Accounting", "Sales", "Purchases", "Inventory", "Banking", "Reporting", "Administration" }
+                    .Select(m => new TenantModule { TenantId = 1, ModuleName = m, IsEnabled = true, EnabledAtUtc = DateTime.UtcNow })
+                    .ToList()
+            });
+            context.Branches.Add(new Branch { Id = 1, TenantId = 1, Code = "HQ", Name = "Head Office", IsActive = true, IsHeadOffice = true });
+            await context.SaveChangesAsync(cancellationToken);
+        }
+
+        await scope.ServiceProvider.GetRequiredService<IAccountingService>().SeedStandardChartOfAccountsAsync(1, cancellationToken);
+    }
+}

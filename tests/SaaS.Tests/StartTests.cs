@@ -1,0 +1,45 @@
+using Microsoft.EntityFrameworkCore;
+using SaaS.Application.Interfaces;
+using SaaS.Domain.Enums;
+using SaaS.Infrastructure;
+
+namespace SaaS.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public async Task Program_starts_on_a_seeded_database()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.Services.InitializeDatabaseAsync(); // a second start seeds nothing twice
+        var db = app.Get<IApplicationDbContext>();
+
+        var tenant = await db.Tenants.Include(t => t.SubscriptionPlan).SingleAsync();
+        Assert.Equal(1, tenant.Id);
+        Assert.Equal("PRO", tenant.SubscriptionPlan!.Code);
+        Assert.True((await db.Branches.SingleAsync()).IsHeadOffice);
+
+        var posting = await app.Get<IAccountingService>().GetFlatAccountsAsync();
+        foreach (var code in new[] { "1111", "1121", "1131", "2111", "2121", "4110", "5110" })
+        {
+            var account = Assert.Single(posting, a => a.Code == code);
+            Assert.True(account.AllowDirectPosting);
+            Assert.Equal(AccountLevel.Detail, account.Level);
+        }
+        Assert.False(posting.Single(a => a.Code == "1110").AllowDirectPosting);
+        Assert.Equal(posting.Count, await db.Accounts.CountAsync());
+    }
+
+    [Fact]
+    public async Task Sequence_numbers_count_up_per_type_branch_and_year()
+    {
+        using var app = await TestApp.StartAsync();
+        var sequences = app.Get<ISequenceService>();
+
+        Assert.Equal("JV-2026-00001", await sequences.GetNextNumberAsync("JV", 1, 2026));
+        Assert.Equal("JV-2026-00002", await sequences.GetNextNumberAsync("JV", 1, 2026));
+        Assert.Equal("JV-2027-00001", await sequences.GetNextNumberAsync("JV", 1, 2027));
+        Assert.Equal("INV-2026-00001", await sequences.GetNextNumberAsync("INV", 1, 2026));
+        Assert.Equal("JV-B2-2026-00001", await sequences.GetNextNumberAsync("JV", 2, 2026));
+    }
+}
