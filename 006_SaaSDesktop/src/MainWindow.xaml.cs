@@ -1600,6 +1600,6 @@ public partial class MainWindow : Window
 
     private void BtnOverlayExit_Click(object sender, RoutedEventArgs e)
     {
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 }

@@ -7,12 +7,12 @@ namespace SaaS.Application.Interfaces
     public interface IPdfReportGenerator
     {
         // Single Document Tax Invoices & Bills
-        byte[] GenerateVoucherPdf(VoucherDto voucher, string companyName, string logoUrl);
+        byte[] GenerateVoucherPdf(VoucherDto voucher, string companyName, string logoUrl = "");
         /// <summary>
         /// Returns the finished PDF as bytes; the caller decides whether to stream or store them.
         /// </summary>
-        byte[] GenerateInvoicePdf(SalesInvoiceDto invoice, string companyName, string logoUrl);
-        byte[] GeneratePurchaseBillPdf(PurchaseBillDto bill, string companyName, string logoUrl);
+        byte[] GenerateInvoicePdf(SalesInvoiceDto invoice, string companyName, string logoUrl = "");
+        byte[] GeneratePurchaseBillPdf(PurchaseBillDto bill, string companyName, string logoUrl = "");
 
         // Batch Registers
         byte[] GenerateSalesRegisterPdf(List<SalesInvoiceDto> invoices, string companyName);

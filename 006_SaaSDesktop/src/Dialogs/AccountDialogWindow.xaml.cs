@@ -25,6 +25,10 @@ public partial class AccountDialogWindow : Window
         _accountingService = App.Services.GetRequiredService<IAccountingService>();
         _context = App.Services.GetRequiredService<IApplicationDbContext>();
         _accountId = accountId;
+        CboType.ItemsSource = Enum.GetValues<AccountType>().Distinct().ToList();
+        CboCategory.ItemsSource = Enum.GetValues<AccountCategory>().Distinct().ToList();
+        CboType.SelectedIndex = 0;
+        CboCategory.SelectedIndex = 0;
 
         if (_accountId.HasValue)
         {
@@ -54,6 +58,8 @@ public partial class AccountDialogWindow : Window
                 // The header checkbox is the inverse of AllowDirectPosting, because header
                 // accounts cannot be posted to directly.
                 ChkIsHeader.IsChecked = !account.AllowDirectPosting;
+                CboType.SelectedItem = account.AccountType;
+                CboCategory.SelectedItem = account.AccountCategory;
                 // The code is locked when editing, so an existing account keeps its code.
                 TxtCode.IsReadOnly = true;
             }
@@ -66,6 +72,50 @@ public partial class AccountDialogWindow : Window
 
     private void CboType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
+    }
+
+    /// <summary>
+    /// Creates the account, or updates the one being edited, through the accounting service.
+    /// </summary>
+    private async void BtnSave_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(TxtCode.Text) || string.IsNullOrWhiteSpace(TxtName.Text) || CboType.SelectedItem is not AccountType type || CboCategory.SelectedItem is not AccountCategory category)
+        {
+            MessageBox.Show("Please enter the account code, title, type and category.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        decimal.TryParse(TxtOpeningBalance.Text, out var openingBalance);
+
+        var dto = new CreateAccountDto
+        {
+            Code = TxtCode.Text.Trim(),
+            Name = TxtName.Text.Trim(),
+            Description = TxtDescription.Text,
+            AccountType = type,
+            AccountCategory = category,
+            AllowDirectPosting = ChkIsHeader.IsChecked != true,
+            OpeningBalance = openingBalance,
+            CurrencyCode = string.Empty
+        };
+
+        try
+        {
+            var existing = _accountId.HasValue ? await _context.Accounts.FirstOrDefaultAsync(a => a.Id == _accountId.Value) : null;
+            if (existing != null)
+            {
+                await _accountingService.UpdateAccountAsync(existing.PublicId, dto);
+            }
+            else
+            {
+                await _accountingService.CreateAccountAsync(dto);
+            }
+            DialogResult = true;
+            Close();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Error saving account: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void BtnCancel_Click(object sender, RoutedEventArgs e)

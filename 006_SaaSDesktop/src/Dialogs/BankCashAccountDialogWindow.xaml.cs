@@ -156,12 +156,12 @@ public partial class BankCashAccountDialogWindow : Window
                     CurrencyCode = currencyCode,
                     BankName = bankName,
                     BranchName = branch,
-                    AccountNumberMasked = accNo,
+                    AccountNumber = accNo,
                     IBAN = iban,
                     SwiftCode = swift,
                     OpeningBalance = balance
                 };
-                await _bankingService.CreateBankCashAccountAsync(dto);
+                await _bankingService.CreateAccountAsync(dto);
                 MessageBox.Show("Bank / Cash Account created successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             // Reached only when no exception was thrown, so callers can refresh on a true result.

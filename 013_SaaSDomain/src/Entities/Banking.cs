@@ -24,6 +24,7 @@ public class BankTransaction : TenantEntity
 {
     public int? BranchId { get; set; }
     public int BankCashAccountId { get; set; }
+    public BankCashAccount? BankCashAccount { get; set; }
     public DateTime TransactionDate { get; set; }
     public string TransactionType { get; set; } = string.Empty;
     public decimal Amount { get; set; }
