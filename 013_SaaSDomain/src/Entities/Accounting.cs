@@ -96,7 +96,7 @@ public class VoucherLine : TenantEntity
     public decimal CreditAmount { get; set; }
     public decimal BaseDebitAmount { get; set; }
     public decimal BaseCreditAmount { get; set; }
-    public string CurrencyCode { get; set; } = string.Empty;
+    public string? CurrencyCode { get; set; }
     public decimal ExchangeRate { get; set; } = 1.0m;
     public string? Narration { get; set; }
     public int? CustomerId { get; set; }
