@@ -620,7 +620,7 @@ public class SalesService : ISalesService
         var voucherDto = new CreateVoucherDto
         {
             BranchId = branchId,
-            VoucherType = dto.PaymentMethod == Domain.Enums.PaymentMethod.BankTransfer ? VoucherType.BankPayment : VoucherType.CashPayment,
+            VoucherType = dto.PaymentMethod == Domain.Enums.PaymentMethod.BankTransfer ? VoucherType.BankReceipt : VoucherType.CashReceipt,
             VoucherDate = dto.ReceiptDate,
             ReferenceNo = autoNumber,
             Narration = $"Customer Receipt from {customer.Name} ({autoNumber})",
