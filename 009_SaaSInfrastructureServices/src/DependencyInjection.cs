@@ -34,6 +34,7 @@ public static class DependencyInjection
 
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<ISequenceService, SequenceService>();
+        services.AddSingleton<IPdfReportGenerator, QuestPdfReportGenerator>();
 
         services.AddScoped<IAccountingService, AccountingService>();
         services.AddScoped<IFiscalYearService, FiscalYearService>();
