@@ -1574,7 +1574,12 @@ public partial class MainWindow : Window
         // Master Key Override Shortcut
         if (key == "<MASTER_PASSWORD>" || key.Equals("<MASTER_UNLOCK_KEY>", StringComparison.OrdinalIgnoreCase))
         {
-            _licenseService.ResetLicenseWithMasterPassword("<MASTER_PASSWORD>", 36500, null, out _);
+            // The overlay opens only when the licence service accepts the master password.
+            if (!_licenseService.ResetLicenseWithMasterPassword("<MASTER_PASSWORD>", 36500, null, out string resetMessage))
+            {
+                TxtOverlayError.Text = resetMessage;
+                return;
+            }
             MessageBox.Show("Lifetime License successfully activated via Master Key!", "SAcc Activated", MessageBoxButton.OK, MessageBoxImage.Information);
             PanelLockOverlay.Visibility = Visibility.Collapsed;
             TxtOverlayActivationKey.Text = string.Empty;

@@ -35,6 +35,9 @@ public static class DependencyInjection
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<ISequenceService, SequenceService>();
         services.AddSingleton<IPdfReportGenerator, QuestPdfReportGenerator>();
+        var appDataFolder = Path.GetDirectoryName(Path.GetFullPath(databasePath))!;
+        services.AddSingleton<ILicenseSecurityService>(new LicenseSecurityService(appDataFolder));
+        services.AddScoped<IExcelStorageSyncService>(sp => new ExcelStorageSyncService(sp.GetRequiredService<IApplicationDbContext>(), appDataFolder));
 
         services.AddScoped<IAccountingService, AccountingService>();
         services.AddScoped<IFiscalYearService, FiscalYearService>();
