@@ -61,6 +61,8 @@ public static class DependencyInjection
         using var scope = services.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         await context.Database.EnsureCreatedAsync(cancellationToken);
+        // Committed data stays in the one .db file (no -wal beside it), the file MainWindow's backup copies
+        await context.Database.ExecuteSqlRawAsync("PRAGMA journal_mode=DELETE", cancellationToken);
 
         if (!await context.Tenants.AnyAsync(t => t.Id == 1, cancellationToken))
         {

@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SaaS.Application.DTOs;
 using SaaS.Application.Interfaces;
 using SaaS.Domain.Enums;
 using SaaS.Infrastructure;
@@ -41,5 +43,20 @@ public class StartTests
         Assert.Equal("JV-2027-00001", await sequences.GetNextNumberAsync("JV", 1, 2027));
         Assert.Equal("INV-2026-00001", await sequences.GetNextNumberAsync("INV", 1, 2026));
         Assert.Equal("JV-B2-2026-00001", await sequences.GetNextNumberAsync("JV", 2, 2026));
+    }
+
+    [Fact]
+    public async Task Backup_copy_of_the_database_file_holds_what_was_committed()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.Get<ISalesService>().CreateCustomerAsync(new CreateCustomerDto { Code = "C-1", Name = "Acme" });
+
+        // MainWindow's backup copies the one database file while the program holds it open
+        var backup = Path.Combine(app.Folder, "backup.db");
+        File.Copy(Path.Combine(app.Folder, "SaaSAccounting_Local.db"), backup);
+
+        using var restored = new ServiceCollection().AddSaaSApplication(backup).BuildServiceProvider();
+        var customers = await restored.GetRequiredService<ISalesService>().GetCustomersAsync();
+        Assert.Equal("Acme", Assert.Single(customers).Name);
     }
 }
