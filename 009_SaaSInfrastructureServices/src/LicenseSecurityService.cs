@@ -89,7 +89,8 @@ public class LicenseSecurityService : ILicenseSecurityService
         }
 
         DateTime? expiry = null;
-        if (state.AppliedKey != null && ReadKey(state, state.AppliedKey, out var keyExpiry, out var lifetime, out _) == null)
+        if (state.AppliedKey != null && ReadKey(state, state.AppliedKey, out var keyExpiry, out var lifetime, out var keyHardwareId) == null
+            && keyHardwareId == status.MachineHardwareId)
         {
             expiry = keyExpiry;
             status.IsLifetime = lifetime;
