@@ -154,5 +154,11 @@ public class AccountingTests
         Assert.All(rows, r => Assert.Equal(draft.VoucherNumber, r.EntityIdentifier));
         Assert.Single(await audit.GetAuditLogsAsync("Voucher", skip: 1, take: 1));
         Assert.Empty(await audit.GetAuditLogsAsync("Voucher", fromDate: DateTime.Now.AddHours(1)));
+
+        var year = await app.Get<IFiscalYearService>().GetCurrentFiscalYearAsync();
+        await app.Get<IFiscalYearService>().CloseFiscalYearAsync(year!.Id, await AccountId(app, "3100"));
+        await app.Get<IAccountingService>().CreateAccountAsync(new CreateAccountDto { Code = "5290", Name = "Sundry", AccountType = AccountType.Expense });
+        Assert.Equal(AuditAction.PeriodClose, Assert.Single(await audit.GetAuditLogsAsync("FiscalYear")).Action);
+        Assert.Equal("5290", Assert.Single(await audit.GetAuditLogsAsync("Account")).EntityIdentifier);
     }
 }

@@ -141,6 +141,7 @@ public class TradingTests
         Assert.Equal(132, bill.GrandTotal); // 10 x 12 + 10% tax
         Assert.Equal(120, await Balance(app, "1131"));
         Assert.Equal(132, await Balance(app, "2111"));
+        Assert.Equal(-12, await Balance(app, "2121")); // input tax debited to the tax account
         var stocked = (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!;
         Assert.Equal(10, stocked.CurrentStockQuantity);
         Assert.Equal(12, stocked.CostPrice);
