@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SaaS.Application.Interfaces;
+using SaaS.Domain.Constants;
 using SaaS.Domain.Entities;
 using SaaS.Domain.Enums;
 using SaaS.Infrastructure.Persistence;
@@ -54,7 +55,8 @@ public static class DependencyInjection
 
     /// <summary>
     /// Creates the database when it is missing and seeds what the program needs to start: tenant 1
-    /// on the "PRO" plan with its modules, its head-office branch and the standard chart of accounts.
+    /// on the "PRO" plan with its modules, its head-office branch, the "Tenant Owner" system role that
+    /// AdministrationService gives a new company's admin, and the standard chart of accounts.
     /// </summary>
     public static async Task InitializeDatabaseAsync(this IServiceProvider services, CancellationToken cancellationToken = default)
     {
@@ -83,6 +85,14 @@ public static class DependencyInjection
                     .ToList()
             });
             context.Branches.Add(new Branch { Id = 1, TenantId = 1, Code = "HQ", Name = "Head Office", IsActive = true, IsHeadOffice = true });
+            await context.SaveChangesAsync(cancellationToken);
+        }
+
+        if (!await context.Roles.AnyAsync(r => r.TenantId == null && r.Name == "Tenant Owner", cancellationToken))
+        {
+            var owner = new ApplicationRole { Id = Guid.NewGuid(), Name = "Tenant Owner", NormalizedName = "TENANT OWNER", IsSystemRole = true };
+            owner.Permissions.AddRange(Permissions.AllPermissions.Select(p => new RolePermission { PermissionName = p }));
+            context.Roles.Add(owner);
             await context.SaveChangesAsync(cancellationToken);
         }
 

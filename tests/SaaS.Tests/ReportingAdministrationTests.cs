@@ -122,7 +122,7 @@ public class ReportingAdministrationTests
         Assert.False((await admin.GetUsersAsync()).Single().IsActive);
 
         Assert.True(await admin.DeleteRoleAsync(role.Id));
-        Assert.Empty(await admin.GetRolesAsync());
+        Assert.Equal("Tenant Owner", Assert.Single(await admin.GetRolesAsync()).Name); // the seeded system role stays
     }
 
     [Fact]
@@ -140,7 +140,9 @@ public class ReportingAdministrationTests
         var db = app.Get<IApplicationDbContext>();
         Assert.Equal(await db.Accounts.CountAsync(), await db.Accounts.IgnoreQueryFilters().CountAsync(a => a.TenantId == beta));
         Assert.Equal(7, await db.TenantModules.IgnoreQueryFilters().CountAsync(m => m.TenantId == beta));
-        Assert.Equal(beta, (await db.Users.IgnoreQueryFilters().SingleAsync()).TenantId);
+        var owner = await db.Users.IgnoreQueryFilters().Include(u => u.UserRoles).ThenInclude(ur => ur.Role).SingleAsync();
+        Assert.Equal(beta, owner.TenantId);
+        Assert.Equal("Tenant Owner", Assert.Single(owner.UserRoles).Role!.Name);
         Assert.Empty(await admin.GetUsersAsync()); // the new tenant's admin is not tenant 1's
 
         var subscriptions = app.Get<ISubscriptionService>();

@@ -2,8 +2,10 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SaaS.Application.DTOs;
 using SaaS.Application.Interfaces;
+using SaaS.Domain.Constants;
 using SaaS.Domain.Enums;
 using SaaS.Infrastructure;
+using SaaS.Modules.Administration.Services;
 
 namespace SaaS.Tests;
 
@@ -20,6 +22,8 @@ public class StartTests
         Assert.Equal(1, tenant.Id);
         Assert.Equal("PRO", tenant.SubscriptionPlan!.Code);
         Assert.True((await db.Branches.SingleAsync()).IsHeadOffice);
+        var owner = Assert.Single(await app.Get<IAdministrationService>().GetRolesAsync());
+        Assert.Equal(("Tenant Owner", true, Permissions.AllPermissions.Count), (owner.Name, owner.IsSystemRole, owner.PermissionCount));
 
         var posting = await app.Get<IAccountingService>().GetFlatAccountsAsync();
         foreach (var code in new[] { "1111", "1121", "1131", "2111", "2121", "4110", "5110" })

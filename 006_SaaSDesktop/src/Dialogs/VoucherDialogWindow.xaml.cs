@@ -492,7 +492,7 @@ namespace SaaS.Desktop.Dialogs
                     VoucherType.BankPayment => text.Contains("BPV"),
                     VoucherType.BankReceipt => text.Contains("BRV"),
                     VoucherType.Contra => text.Contains("CV") || text.Contains("Contra"),
-                    VoucherType.Purchase => text.Contains("PV"),
+                    VoucherType.Purchase => text.Contains("(PV)"),
                     VoucherType.Sales => text.Contains("SV"),
                     VoucherType.DebitNote => text.Contains("DNV"),
                     VoucherType.CreditNote => text.Contains("CNV"),
