@@ -37,7 +37,7 @@ public class AuditService : IAuditService
             EntityType = entityType,
             EntityPublicId = entityPublicId,
             EntityIdentifier = entityIdentifier,
-            TimestampUtc = DateTime.Now,
+            TimestampUtc = DateTime.UtcNow,
             OldValuesJson = oldValues != null ? JsonSerializer.Serialize(oldValues) : null,
             NewValuesJson = newValues != null ? JsonSerializer.Serialize(newValues) : null,
             Reason = reason

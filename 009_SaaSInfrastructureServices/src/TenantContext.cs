@@ -47,6 +47,12 @@ public class TenantContext : ITenantContext
                 return resolvedTenantId;
             }
 
+            // Only the desktop, with no request, works in tenant 1; a request that names no tenant gets none
+            if (_httpContextAccessor.HttpContext != null)
+            {
+                throw new UnauthorizedAccessException("The request carries no tenant.");
+            }
+
             return 1; // Default to tenant 1
         }
     }

@@ -108,10 +108,13 @@ public class AdministrationService : IAdministrationService
         // Check duplicate username/email within TARGET tenant
         bool exists = await _context.Users
             .IgnoreQueryFilters()
-            .AnyAsync(u => u.TenantId == targetTenantId && (u.Email == dto.Email || u.UserName == dto.UserName), cancellationToken);
+            .AnyAsync(u => u.TenantId == targetTenantId && (u.Email == dto.Email.Trim() || u.UserName == dto.UserName.Trim()), cancellationToken);
         
         if (exists)
             throw new InvalidOperationException("User with this email or username already exists in this tenant.");
+
+        // Only roles and branches that the target tenant can see may be assigned
+        await EnsureAssignableAsync(dto.RoleIds, dto.AssignedBranchIds, targetTenantId, cancellationToken);
 
         var hasher = new PasswordHasher<ApplicationUser>();
 
@@ -195,6 +198,8 @@ public class AdministrationService : IAdministrationService
         if (user == null)
             throw new InvalidOperationException("User not found.");
 
+        await EnsureAssignableAsync(dto.RoleIds, dto.AssignedBranchIds, _tenantContext.TenantId, cancellationToken);
+
         user.FullName = dto.FullName.Trim();
         user.Title = dto.Title?.Trim();
         user.IsActive = dto.IsActive;
@@ -248,6 +253,14 @@ public class AdministrationService : IAdministrationService
             cancellationToken);
 
         return (await GetUserByIdAsync(user.Id, cancellationToken))!;
+    }
+
+    private async Task EnsureAssignableAsync(List<Guid>? roleIds, List<int>? branchIds, int tenantId, CancellationToken cancellationToken)
+    {
+        if (roleIds != null && await _context.Roles.CountAsync(r => roleIds.Contains(r.Id) && (r.TenantId == null || r.TenantId == tenantId), cancellationToken) != roleIds.Distinct().Count())
+            throw new InvalidOperationException("One or more roles are not available to this tenant.");
+        if (branchIds != null && await _context.Branches.IgnoreQueryFilters().CountAsync(b => branchIds.Contains(b.Id) && b.TenantId == tenantId, cancellationToken) != branchIds.Distinct().Count())
+            throw new InvalidOperationException("One or more branches are not available to this tenant.");
     }
 
     public async Task<bool> ToggleUserStatusAsync(Guid userId, CancellationToken cancellationToken = default)
@@ -368,11 +381,11 @@ public class AdministrationService : IAdministrationService
     {
         var role = await _context.Roles
             .Include(r => r.Permissions)
-            .FirstOrDefaultAsync(r => r.Id == dto.RoleId && (r.TenantId == null || r.TenantId == _tenantContext.TenantId), cancellationToken);
+            .FirstOrDefaultAsync(r => r.Id == dto.RoleId && (r.TenantId == _tenantContext.TenantId || (r.TenantId == null && _tenantContext.IsSuperAdmin)), cancellationToken);
 
         if (role == null) return false;
 
-        // Allow modifying both system and custom roles' permission matrix, but lock the name of system roles
+        // A tenant changes its own roles; the shared global roles only the super admin changes. The name of system roles stays locked
         if (!role.IsSystemRole && !string.IsNullOrWhiteSpace(dto.Name))
         {
             role.Name = dto.Name.Trim();
@@ -467,7 +480,7 @@ public class AdministrationService : IAdministrationService
 
     public async Task<BranchDto> CreateBranchAsync(CreateBranchDto dto, CancellationToken cancellationToken = default)
     {
-        if (await _context.Branches.AnyAsync(b => b.Code == dto.Code, cancellationToken))
+        if (await _context.Branches.AnyAsync(b => b.Code == dto.Code.Trim(), cancellationToken))
             throw new InvalidOperationException($"Branch with code '{dto.Code}' already exists.");
 
         var branch = new Branch

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using SaaS.Application.DTOs;
 using SaaS.Application.Interfaces;
+using SaaS.Domain.Entities;
 using SaaS.Domain.Enums;
 using SaaS.Modules.Administration.Services;
 using SaaS.Modules.Subscriptions.Services;
@@ -122,7 +123,9 @@ public class ReportingAdministrationTests
         Assert.False((await admin.GetUsersAsync()).Single().IsActive);
 
         Assert.True(await admin.DeleteRoleAsync(role.Id));
-        Assert.Equal("Tenant Owner", Assert.Single(await admin.GetRolesAsync()).Name); // the seeded system role stays
+        var owner = Assert.Single(await admin.GetRolesAsync()); // the seeded system role stays
+        Assert.False(await admin.UpdateRolePermissionsAsync(new UpdateRolePermissionsDto { RoleId = owner.Id, SelectedPermissions = { "Reports.View" } })); // shared by every tenant
+        Assert.Equal(owner.PermissionCount, Assert.Single(await admin.GetRolesAsync()).PermissionCount);
     }
 
     [Fact]
@@ -144,6 +147,14 @@ public class ReportingAdministrationTests
         Assert.Equal(beta, owner.TenantId);
         Assert.Equal("Tenant Owner", Assert.Single(owner.UserRoles).Role!.Name);
         Assert.Empty(await admin.GetUsersAsync()); // the new tenant's admin is not tenant 1's
+        var betaBranch = new Branch { TenantId = beta, Code = "B1", Name = "Beta Office" };
+        var betaRole = new ApplicationRole { Id = Guid.NewGuid(), TenantId = beta, Name = "Beta Clerk" };
+        db.Branches.Add(betaBranch);
+        db.Roles.Add(betaRole);
+        await db.SaveChangesAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateUserAsync(new CreateUserDto { UserName = "x", Email = "x@acme.test", FullName = "X", Password = "p", AssignedBranchIds = { betaBranch.Id } }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateUserAsync(new CreateUserDto { UserName = "x", Email = "x@acme.test", FullName = "X", Password = "p", RoleIds = { betaRole.Id } }));
+        Assert.Empty(await admin.GetUsersAsync());
 
         var subscriptions = app.Get<ISubscriptionService>();
         Assert.Equal("PRO", (await subscriptions.GetPlansAsync()).Single().Code);

@@ -34,6 +34,17 @@ public class StartTests
         }
         Assert.False(posting.Single(a => a.Code == "1110").AllowDirectPosting);
         Assert.Equal(posting.Count, await db.Accounts.CountAsync());
+
+        // Tenant 1 is the desktop's default only: a request that names no tenant is refused
+        var http = app.Get<Microsoft.AspNetCore.Http.IHttpContextAccessor>();
+        http.HttpContext = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+        var cache = new Microsoft.Extensions.Caching.Distributed.MemoryDistributedCache(Microsoft.Extensions.Options.Options.Create(new Microsoft.Extensions.Caching.Memory.MemoryDistributedCacheOptions()));
+        http.HttpContext.Features.Set<Microsoft.AspNetCore.Http.Features.ISessionFeature>(new Microsoft.AspNetCore.Session.SessionFeature
+        {
+            Session = new Microsoft.AspNetCore.Session.DistributedSession(cache, "s", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), () => true, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance, true)
+        });
+        Assert.Throws<UnauthorizedAccessException>(() => app.Get<ITenantContext>().TenantId);
+        http.HttpContext = null;
     }
 
     [Fact]
