@@ -81,12 +81,20 @@ public class AccountingTests
         Assert.True(await years.LockPeriodAsync(march.Id, PeriodStatus.Locked, "audit"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.Get<IVoucherService>().PostVoucherAsync(draft.PublicId));
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.Get<IVoucherService>().CreateDraftVoucherAsync(Journal(1, 2, 10, march.StartDate)));
+        var aprilJournal = Journal(await AccountId(app, "5210"), await AccountId(app, "1111"), 10, march.StartDate.AddMonths(1));
+        var april = await app.Get<IVoucherService>().CreateDraftVoucherAsync(aprilJournal);
+        aprilJournal.VoucherDate = march.StartDate;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.Get<IVoucherService>().UpdateDraftVoucherAsync(april.PublicId, aprilJournal));
         Assert.False(await years.LockPeriodAsync(-1, PeriodStatus.Locked, null));
 
         Assert.True(await years.CloseFiscalYearAsync(year.Id, await AccountId(app, "3100")));
         Assert.False(await years.CloseFiscalYearAsync(year.Id, await AccountId(app, "3100")));
         Assert.Null(await years.GetCurrentFiscalYearAsync());
         Assert.All((await years.GetFiscalYearsAsync()).Single().Periods, p => Assert.Equal(PeriodStatus.Closed, p.Status));
+
+        var shortYear = await years.CreateFiscalYearAsync("Short", start.AddYears(1), start.AddYears(1).AddMonths(6).AddDays(-1));
+        Assert.Equal(6, shortYear.Periods.Count); // as the desktop reports it
+        Assert.Equal(shortYear.EndDate, shortYear.Periods.Max(p => p.EndDate));
     }
 
     [Fact]
@@ -109,7 +117,10 @@ public class AccountingTests
         var edited = await vouchers.UpdateDraftVoucherAsync(draft.PublicId, unbalanced);
         Assert.Equal(60, edited.TotalCredit);
         await Assert.ThrowsAsync<InvalidOperationException>(() => vouchers.PostVoucherAsync(draft.PublicId));
-        await vouchers.UpdateDraftVoucherAsync(draft.PublicId, Journal(expense, cash, 250));
+        var noRates = Journal(expense, cash, 250);
+        noRates.ExchangeRate = 0;
+        noRates.Lines.ForEach(l => l.ExchangeRate = 0);
+        await vouchers.UpdateDraftVoucherAsync(draft.PublicId, noRates);
 
         Assert.True(await vouchers.SubmitVoucherAsync(draft.PublicId));
         Assert.True(await vouchers.RejectVoucherAsync(draft.PublicId, "check"));
@@ -131,6 +142,13 @@ public class AccountingTests
         Assert.Equal(VoucherStatus.Reversed, (await vouchers.GetVoucherByIdAsync(draft.Id))!.Status);
         Assert.Equal(0, (await db.Accounts.SingleAsync(a => a.Id == expense)).CurrentBalance);
         Assert.Equal(250, await db.GeneralLedgerEntries.Where(g => g.VoucherId == reversal.Id && g.AccountId == expense).SumAsync(g => (double)g.CreditAmount));
+        Assert.False(await vouchers.RejectVoucherAsync(draft.PublicId, "reversed already"));
+
+        var mixedRates = Journal(expense, cash, 100);
+        mixedRates.ExchangeRate = 2;
+        mixedRates.Lines[1].ExchangeRate = 1; // the debit line takes the voucher's rate: 200 in base against 100
+        var mixed = await vouchers.CreateDraftVoucherAsync(mixedRates);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => vouchers.PostVoucherAsync(mixed.PublicId));
 
         var other = await vouchers.CreateDraftVoucherAsync(Journal(expense, cash, 5));
         Assert.True(await vouchers.CancelVoucherAsync(other.PublicId, "not needed"));

@@ -117,7 +117,7 @@ public class AccountingService : IAccountingService
     public async Task<AccountDto> CreateAccountAsync(CreateAccountDto dto, CancellationToken cancellationToken = default)
     {
         // Check for duplicate code
-        var duplicate = await _context.Accounts.AnyAsync(a => a.Code == dto.Code, cancellationToken);
+        var duplicate = await _context.Accounts.AnyAsync(a => a.Code == dto.Code.Trim(), cancellationToken);
         if (duplicate)
         {
             throw new InvalidOperationException($"An account with code '{dto.Code}' already exists for this tenant.");

@@ -75,11 +75,11 @@ public class FiscalYearService : IFiscalYearService
         // Saved first so fiscalYear.Id is set before the periods reference it.
         await _context.SaveChangesAsync(cancellationToken);
 
-        // Generate 12 monthly periods
+        // Generate monthly periods
         var currentMonthStart = startDate;
-        // Always adds exactly 12 periods. Example: a start of 1 Jan 2024 gives periods ending 31
-        // Jan, 29 Feb and so on; with a shorter year the later periods are clamped to endDate.
-        for (int i = 1; i <= 12; i++)
+        // Adds one period a month until the year is covered. Example: a start of 1 Jan 2024 gives
+        // periods ending 31 Jan, 29 Feb and so on; the last period is clamped to endDate.
+        for (int i = 1; currentMonthStart <= endDate; i++)
         {
             // Each period ends the day before the next month start, so a start mid-month gives
             // mid-month boundaries.
@@ -127,8 +127,7 @@ public class FiscalYearService : IFiscalYearService
 
         period.Status = status;
         period.LockReason = reason;
-        // The value is local time even though the field name says UTC.
-        period.LockedAtUtc = DateTime.Now;
+        period.LockedAtUtc = DateTime.UtcNow;
         period.LockedBy = _tenantContext.UserName;
 
         await _context.SaveChangesAsync(cancellationToken);
@@ -164,12 +163,12 @@ public class FiscalYearService : IFiscalYearService
         foreach (var period in fiscalYear.Periods)
         {
             period.Status = PeriodStatus.Closed;
-            period.LockedAtUtc = DateTime.Now;
+            period.LockedAtUtc = DateTime.UtcNow;
             period.LockedBy = _tenantContext.UserName;
         }
 
         fiscalYear.IsClosed = true;
-        fiscalYear.ClosedAtUtc = DateTime.Now;
+        fiscalYear.ClosedAtUtc = DateTime.UtcNow;
         fiscalYear.ClosedBy = _tenantContext.UserName;
 
         await _context.SaveChangesAsync(cancellationToken);

@@ -237,17 +237,16 @@ namespace SaaS.Modules.Accounting.Services
                 Status = VoucherStatus.Draft,
                 TotalDebit = dto.Lines.Sum(l => l.DebitAmount),
                 TotalCredit = dto.Lines.Sum(l => l.CreditAmount),
-                BaseTotalDebit = dto.Lines.Sum(l => l.DebitAmount * (l.ExchangeRate > 0 ? l.ExchangeRate : 1.0m)),
-                BaseTotalCredit = dto.Lines.Sum(l => l.CreditAmount * (l.ExchangeRate > 0 ? l.ExchangeRate : 1.0m))
+                BaseTotalDebit = dto.Lines.Sum(l => l.DebitAmount * (l.ExchangeRate > 0 ? l.ExchangeRate : (dto.ExchangeRate > 0 ? dto.ExchangeRate : 1.0m))),
+                BaseTotalCredit = dto.Lines.Sum(l => l.CreditAmount * (l.ExchangeRate > 0 ? l.ExchangeRate : (dto.ExchangeRate > 0 ? dto.ExchangeRate : 1.0m)))
             };
 
             // Add Lines
             int lineNumber = 1;
             foreach (var lineDto in dto.Lines)
             {
-                // A line with no positive rate takes the voucher's rate. The voucher's base totals
-                // above instead fall back to 1.0, so the two can differ when the voucher rate is
-                // not 1.
+                // A line with no positive rate takes the voucher's rate, as the voucher's base
+                // totals above do, so the two always agree.
                 decimal effectiveLineRate = lineDto.ExchangeRate > 0 ? lineDto.ExchangeRate : voucher.ExchangeRate;
 
                 voucher.Lines.Add(new VoucherLine
@@ -293,19 +292,27 @@ namespace SaaS.Modules.Accounting.Services
                 throw new KeyNotFoundException("Voucher not found.");
             }
 
-            // Only Draft and Rejected vouchers can be edited. The fiscal period and voucher number
-            // are kept even if the date moves outside the original period.
+            // Only Draft and Rejected vouchers can be edited. The voucher number is kept, while the
+            // fiscal period follows the new date and must be open.
             if (voucher.Status != VoucherStatus.Draft && voucher.Status != VoucherStatus.Rejected)
             {
                 throw new InvalidOperationException($"Cannot modify voucher in '{voucher.Status}' status.");
             }
 
+            var fiscalPeriod = await _context.FiscalPeriods
+                .FirstOrDefaultAsync(p => p.StartDate <= dto.VoucherDate && p.EndDate >= dto.VoucherDate, cancellationToken);
+            if (fiscalPeriod == null || fiscalPeriod.Status == PeriodStatus.Locked || fiscalPeriod.Status == PeriodStatus.Closed)
+            {
+                throw new InvalidOperationException($"Cannot move voucher to {dto.VoucherDate:d}: no open fiscal period covers that date.");
+            }
+
             // Update Header
             voucher.VoucherDate = dto.VoucherDate;
-            // Unlike creation, a blank currency or a zero rate is stored as given and is not
-            // replaced with a default.
-            voucher.CurrencyCode = dto.CurrencyCode;
-            voucher.ExchangeRate = dto.ExchangeRate;
+            voucher.FiscalYearId = fiscalPeriod.FiscalYearId;
+            voucher.FiscalPeriodId = fiscalPeriod.Id;
+            // As at creation, a blank currency or a zero rate is replaced with a default.
+            voucher.CurrencyCode = string.IsNullOrWhiteSpace(dto.CurrencyCode) ? _tenantContext.BaseCurrencyCode : dto.CurrencyCode;
+            voucher.ExchangeRate = dto.ExchangeRate > 0 ? dto.ExchangeRate : 1.0m;
             voucher.ReferenceNo = dto.ReferenceNo;
             voucher.ChequeNumber = dto.ChequeNumber;
             voucher.ChequeDate = dto.ChequeDate;
@@ -333,7 +340,7 @@ namespace SaaS.Modules.Accounting.Services
                     CreditAmount = lineDto.CreditAmount,
                     BaseDebitAmount = lineDto.DebitAmount * effectiveLineRate,
                     BaseCreditAmount = lineDto.CreditAmount * effectiveLineRate,
-                    CurrencyCode = lineDto.CurrencyCode,
+                    CurrencyCode = string.IsNullOrWhiteSpace(lineDto.CurrencyCode) ? voucher.CurrencyCode : lineDto.CurrencyCode,
                     ExchangeRate = effectiveLineRate,
                     Narration = lineDto.Narration,
                     CustomerId = lineDto.CustomerId,
@@ -405,9 +412,9 @@ namespace SaaS.Modules.Accounting.Services
         public async Task<bool> RejectVoucherAsync(Guid publicId, string reason, CancellationToken cancellationToken = default)
         {
             var voucher = await _context.Vouchers.FirstOrDefaultAsync(v => v.PublicId == publicId, cancellationToken);
-            // A voucher can be rejected from any status except Posted and Cancelled, including
-            // Approved and Reversed.
-            if (voucher == null || voucher.Status == VoucherStatus.Posted || voucher.Status == VoucherStatus.Cancelled)
+            // A voucher can be rejected from any status except Posted, Cancelled and Reversed,
+            // including Approved.
+            if (voucher == null || voucher.Status == VoucherStatus.Posted || voucher.Status == VoucherStatus.Cancelled || voucher.Status == VoucherStatus.Reversed)
             {
                 return false;
             }

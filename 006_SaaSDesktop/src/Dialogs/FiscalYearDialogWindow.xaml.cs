@@ -176,10 +176,9 @@ public partial class FiscalYearDialogWindow : Window
 
         try
         {
-            // Period generation happens inside the service. The success text assumes twelve
-            // periods.
-            await _fiscalYearService.CreateFiscalYearAsync(name, start.Value, end.Value);
-            MessageBox.Show($"Fiscal Year '{name}' created successfully with 12 monthly periods generated automatically!", "Fiscal Year Created", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Period generation happens inside the service, one period a month of the year.
+            var created = await _fiscalYearService.CreateFiscalYearAsync(name, start.Value, end.Value);
+            MessageBox.Show($"Fiscal Year '{name}' created successfully with {created.Periods.Count} monthly periods generated automatically!", "Fiscal Year Created", MessageBoxButton.OK, MessageBoxImage.Information);
             PnlNewYear.Visibility = Visibility.Collapsed;
             await LoadFiscalYearsAsync();
         }
@@ -241,7 +240,7 @@ public partial class FiscalYearDialogWindow : Window
             if (year == null) return;
 
             var result = MessageBox.Show(
-                $"⚠️ Are you sure you want to CLOSE the entire Fiscal Year '{year.Name}'?\n\nAll 12 monthly periods will be permanently locked against new postings.",
+                $"⚠️ Are you sure you want to CLOSE the entire Fiscal Year '{year.Name}'?\n\nAll its monthly periods will be permanently locked against new postings.",
                 "Confirm Year-End Closing",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning);
