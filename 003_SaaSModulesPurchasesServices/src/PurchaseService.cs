@@ -80,7 +80,7 @@ public class PurchaseService : IPurchaseService
 
     public async Task<VendorDto> CreateVendorAsync(CreateVendorDto dto, CancellationToken cancellationToken = default)
     {
-        if (await _context.Vendors.AnyAsync(v => v.Code == dto.Code, cancellationToken))
+        if (await _context.Vendors.AnyAsync(v => v.Code == dto.Code.Trim(), cancellationToken))
         {
             throw new InvalidOperationException($"Vendor with code '{dto.Code}' already exists.");
         }
@@ -174,9 +174,8 @@ public class PurchaseService : IPurchaseService
         }
 
         var branch = await _context.Branches.FirstOrDefaultAsync(cancellationToken);
-        // The branch comes from WarehouseId first, then the first branch found, then the tenant's
-        // current branch.
-        var activeBranchId = dto.WarehouseId ?? branch?.Id ?? _tenantContext.CurrentBranchId;
+        // The branch is the tenant's current branch, else the first branch found.
+        var activeBranchId = _tenantContext.CurrentBranchId ?? branch?.Id;
 
         // Numbers are drawn per "BILL", per branch and per bill-date year. The number is taken
         // before the bill is saved.
@@ -275,6 +274,11 @@ public class PurchaseService : IPurchaseService
         if (bill.Status == BillStatus.Posted || bill.Status == BillStatus.Paid)
         {
             return true; // Already handled
+        }
+
+        if (bill.Status == BillStatus.Cancelled)
+        {
+            throw new InvalidOperationException("Cannot post a cancelled purchase bill.");
         }
 
         // One transaction wraps warehouse creation, stock entries, product cost, the voucher, the
@@ -461,12 +465,13 @@ public class PurchaseService : IPurchaseService
             .FirstOrDefaultAsync(b => b.PublicId == publicId, cancellationToken);
 
         if (bill == null) return false;
-        // Cancelling twice returns true without acting again. Any other status, draft included,
-        // goes through every reversal step below.
+        // Cancelling twice returns true without acting again. A draft was never posted, so it
+        // has no vendor balance, stock or voucher to reverse.
         if (bill.Status == BillStatus.Cancelled) return true;
+        bool wasPosted = bill.Status != BillStatus.Draft;
 
         // Reverse Vendor balance
-        if (bill.Vendor != null && bill.BalanceDue > 0)
+        if (wasPosted && bill.Vendor != null && bill.BalanceDue > 0)
         {
             // Only the unpaid part of the bill is taken off the vendor balance, because payments
             // have already reduced it by the paid part. The result is floored at zero. Example: a
@@ -481,7 +486,7 @@ public class PurchaseService : IPurchaseService
 
         foreach (var line in bill.Lines)
         {
-            if (line.Product != null && !line.Product.IsServiceItem)
+            if (wasPosted && line.Product != null && !line.Product.IsServiceItem)
             {
                 decimal lineCost = line.Quantity * line.UnitPrice;
                 // Quantity and valuation are floored at zero. CostPrice is not recalculated here.
@@ -607,6 +612,11 @@ public class PurchaseService : IPurchaseService
                 throw new InvalidOperationException($"Purchase bill '{targetBill.BillNumber}' is cancelled.");
             }
 
+            if (targetBill.Status == BillStatus.Draft)
+            {
+                throw new InvalidOperationException($"Purchase bill '{targetBill.BillNumber}' is not posted yet.");
+            }
+
             // Allocations to the same bill are summed before the check. Two allocations of 60
             // against a balance of 100 are rejected.
             if (group.Sum(a => a.Amount) > targetBill.BalanceDue)
@@ -616,8 +626,8 @@ public class PurchaseService : IPurchaseService
         }
 
         var branch = await _context.Branches.FirstOrDefaultAsync(cancellationToken);
-        // The branch comes from the first branch found, then the tenant's current branch, then 1.
-        var activeBranchId = branch?.Id ?? _tenantContext.CurrentBranchId ?? 1;
+        // The branch is the tenant's current branch, else the first branch found, else 1.
+        var activeBranchId = _tenantContext.CurrentBranchId ?? branch?.Id ?? 1;
 
         var paymentNumber = await _sequenceService.GetNextNumberAsync("PV", activeBranchId, dto.PaymentDate.Year, cancellationToken);
 
@@ -680,7 +690,8 @@ public class PurchaseService : IPurchaseService
         }
 
         // Update Vendor & Bank/Cash balance
-        vendor.CurrentBalance = Math.Max(0, vendor.CurrentBalance - dto.TotalAmount);
+        // A payment beyond what is owed leaves the vendor in debit (an advance), as the GL does.
+        vendor.CurrentBalance -= dto.TotalAmount;
         bankAccount.CurrentBalance -= dto.TotalAmount;
 
         // Automated GL Voucher
@@ -720,6 +731,9 @@ public class PurchaseService : IPurchaseService
             }
         };
 
+        // One transaction holds the voucher and everything saved after it; unless it commits,
+        // disposing it rolls them all back.
+        using var transaction = await _context.BeginTransactionAsync(cancellationToken);
         var createdVoucher = await _voucherService.CreateDraftVoucherAsync(voucherDto, cancellationToken);
         await _voucherService.PostVoucherAsync(createdVoucher.PublicId, cancellationToken);
         // The voucher is created and posted before the payment row is added to the context.
@@ -745,6 +759,7 @@ public class PurchaseService : IPurchaseService
         // Payment, allocations, bill changes, balances and the bank transaction are all saved
         // together here.
         await _context.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
             SaaS.Domain.Enums.AuditAction.Create,

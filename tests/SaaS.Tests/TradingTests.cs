@@ -164,9 +164,26 @@ public class TradingTests
         Assert.Equal(900, (await app.Get<IBankingService>().GetAccountsAsync()).Single().CurrentBalance);
         Assert.Single(await purchases.GetBillsAsync(bill.VendorId, BillStatus.PartiallyPaid));
 
+        // a draft bill (its warehouse is no branch) takes no payment, and cancelling it reverses nothing
+        var draft = await purchases.CreateBillAsync(new CreatePurchaseBillDto
+        {
+            VendorId = bill.VendorId, BillDate = DateTime.Now.Date, WarehouseId = 5,
+            Lines = new() { new CreatePurchaseBillLineDto { ProductId = product.Id, Quantity = 4, UnitPrice = 12 } }
+        });
+        Assert.Equal(1, draft.BranchId);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => purchases.CreatePaymentAsync(new CreateVendorPaymentDto
+        {
+            VendorId = bill.VendorId, BankCashAccountId = bank.Id, TotalAmount = 48,
+            Allocations = { new PaymentAllocationItemDto { PurchaseBillId = draft.Id, Amount = 48 } }
+        }));
+        Assert.True(await purchases.CancelBillAsync(draft.PublicId, "not needed"));
+        Assert.Equal(10, (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!.CurrentStockQuantity);
+        Assert.Equal(32, (await purchases.GetVendorByPublicIdAsync((await purchases.GetVendorsAsync("Supplier")).Single().PublicId))!.CurrentBalance);
+
         Assert.True(await purchases.CancelBillAsync(bill.PublicId, "wrong supplier"));
         Assert.Equal(0, (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!.CurrentStockQuantity);
         Assert.Equal(BillStatus.Cancelled, (await purchases.GetBillByPublicIdAsync(bill.PublicId))!.Status);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => purchases.PostBillAsync(bill.PublicId));
     }
 
     [Fact]
