@@ -284,6 +284,7 @@ public class PurchaseService : IPurchaseService
         // One transaction wraps warehouse creation, stock entries, product cost, the voucher, the
         // bill and the vendor balance; any exception rolls it back and is rethrown.
         using var transaction = await _context.BeginTransactionAsync(cancellationToken);
+        bool committed = false;
         try
         {
             // Look up accounts
@@ -434,9 +435,10 @@ public class PurchaseService : IPurchaseService
 
             await _context.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
+            committed = true;
 
             // Auditing happens after commit, so the audit call is not part of the posting
-            // transaction.
+            // transaction, and a failure there rolls nothing back.
             await _auditService.LogAuditAsync(
                 SaaS.Domain.Enums.AuditAction.Post,
                 "PurchaseBill",
@@ -451,7 +453,7 @@ public class PurchaseService : IPurchaseService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken);
+            if (!committed) await transaction.RollbackAsync(cancellationToken);
             throw;
         }
     }

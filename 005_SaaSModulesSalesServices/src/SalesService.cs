@@ -84,7 +84,7 @@ public class SalesService : ISalesService
 
     public async Task<CustomerDto> CreateCustomerAsync(CreateCustomerDto dto, CancellationToken cancellationToken = default)
     {
-        if (await _context.Customers.AnyAsync(c => c.Code == dto.Code, cancellationToken))
+        if (await _context.Customers.AnyAsync(c => c.Code == dto.Code.Trim(), cancellationToken))
             throw new InvalidOperationException($"Customer with code '{dto.Code}' already exists.");
 
         // Fetch AR account 1121 for this tenant
@@ -173,7 +173,7 @@ public class SalesService : ISalesService
 
         // Get Branch
         var branch = await _context.Branches.FirstOrDefaultAsync(cancellationToken);
-        int? branchId = dto.WarehouseId != null ? (branch?.Id) : (branch?.Id ?? _tenantContext.CurrentBranchId);
+        int? branchId = _tenantContext.CurrentBranchId ?? branch?.Id;
 
         // Generate sequence number
         string prefix = "INV";
@@ -267,9 +267,12 @@ public class SalesService : ISalesService
 
         if (invoice.Status == InvoiceStatus.Posted || invoice.Status == InvoiceStatus.Paid)
             return true;
+        if (invoice.Status == InvoiceStatus.Cancelled)
+            throw new InvalidOperationException("Cannot post a cancelled invoice.");
 
         // Start transaction
         using var transaction = await _context.BeginTransactionAsync(cancellationToken);
+        bool committed = false;
         try
         {
             // 1. Get linked accounts
@@ -406,7 +409,7 @@ public class SalesService : ISalesService
             invoice.VoucherId = createdVoucher.Id;
             if (invoice.FiscalPeriodId == null) invoice.FiscalPeriodId = createdVoucher.FiscalPeriodId;
             invoice.PostedBy = _tenantContext.UserName;
-            invoice.PostedAtUtc = DateTime.Now;
+            invoice.PostedAtUtc = DateTime.UtcNow;
 
             // Update customer current balance
             if (invoice.Customer != null)
@@ -416,6 +419,7 @@ public class SalesService : ISalesService
 
             await _context.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
+            committed = true;
 
             await _auditService.LogAuditAsync(
                 AuditAction.Posted,
@@ -431,7 +435,7 @@ public class SalesService : ISalesService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken);
+            if (!committed) await transaction.RollbackAsync(cancellationToken);
             throw;
         }
     }
@@ -446,9 +450,11 @@ public class SalesService : ISalesService
 
         if (invoice == null) return false;
         if (invoice.Status == InvoiceStatus.Cancelled) return true;
+        // A draft was never posted, so it has no customer balance, stock or voucher to reverse
+        bool wasPosted = invoice.Status != InvoiceStatus.Draft;
 
         // Reverse customer balance
-        if (invoice.Customer != null && invoice.BalanceDue > 0)
+        if (wasPosted && invoice.Customer != null && invoice.BalanceDue > 0)
         {
             invoice.Customer.CurrentBalance = Math.Max(0, invoice.Customer.CurrentBalance - invoice.BalanceDue);
         }
@@ -459,7 +465,7 @@ public class SalesService : ISalesService
 
         foreach (var line in invoice.Lines)
         {
-            if (line.Product != null && !line.Product.IsServiceItem)
+            if (wasPosted && line.Product != null && !line.Product.IsServiceItem)
             {
                 decimal costP = line.Product.CostPrice > 0 ? line.Product.CostPrice : line.UnitPrice * 0.6m;
                 decimal linesCost = line.Quantity * costP;
@@ -542,7 +548,7 @@ public class SalesService : ISalesService
             throw new InvalidOperationException("Allocated amount cannot exceed the receipt amount.");
 
         var branch = await _context.Branches.FirstOrDefaultAsync(cancellationToken);
-        int branchId = branch?.Id ?? _tenantContext.CurrentBranchId ?? 1;
+        int branchId = _tenantContext.CurrentBranchId ?? branch?.Id ?? 1;
 
         // Generate receipt sequence
         string prefix = "CR";
@@ -579,6 +585,8 @@ public class SalesService : ISalesService
                 throw new InvalidOperationException($"Invoice '{inv.InvoiceNumber}' does not belong to this customer.");
             if (inv.Status == InvoiceStatus.Cancelled)
                 throw new InvalidOperationException($"Invoice '{inv.InvoiceNumber}' is cancelled.");
+            if (inv.Status == InvoiceStatus.Draft)
+                throw new InvalidOperationException($"Invoice '{inv.InvoiceNumber}' is not posted yet.");
             if (alloc.Amount > inv.BalanceDue)
                 throw new InvalidOperationException($"Allocated amount exceeds the balance due on invoice '{inv.InvoiceNumber}'.");
 
@@ -606,8 +614,8 @@ public class SalesService : ISalesService
             }
         }
 
-        // Subtract paid amount from customer balance
-        customer.CurrentBalance = Math.Max(0, customer.CurrentBalance - dto.TotalAmount);
+        // Subtract paid amount from customer balance; an overpayment or advance stays as the customer's credit
+        customer.CurrentBalance -= dto.TotalAmount;
 
         // Add to bank account balance
         bankAccount.CurrentBalance += dto.TotalAmount;
@@ -644,6 +652,9 @@ public class SalesService : ISalesService
             }
         };
 
+        // One transaction holds the voucher and everything saved after it; unless it commits,
+        // disposing it rolls them all back.
+        using var transaction = await _context.BeginTransactionAsync(cancellationToken);
         var createdVoucher = await _voucherService.CreateDraftVoucherAsync(voucherDto, cancellationToken);
         await _voucherService.PostVoucherAsync(createdVoucher.PublicId, cancellationToken);
         receipt.VoucherId = createdVoucher.Id;
@@ -666,6 +677,7 @@ public class SalesService : ISalesService
         });
 
         await _context.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
             AuditAction.Created,

@@ -82,11 +82,18 @@ public class TradingTests
         Assert.Equal(6, (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!.CurrentStockQuantity);
         Assert.Single(await sales.GetInvoicesAsync(customer.Id, InvoiceStatus.Posted));
 
+        // a draft invoice was never posted: cancelling it gives back no stock and credits no customer
+        var draft = await sales.CreateInvoiceAsync(new CreateSalesInvoiceDto { CustomerId = customer.Id, InvoiceDate = DateTime.Now.Date, Lines = { new CreateSalesInvoiceLineDto { ProductId = product.Id, Quantity = 2, UnitPrice = 25 } } });
+        Assert.True(await sales.CancelInvoiceAsync(draft.PublicId, "not needed"));
+        Assert.Equal(6, (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!.CurrentStockQuantity);
+        Assert.Equal(105.3m, (await sales.GetCustomerByPublicIdAsync(customer.PublicId))!.CurrentBalance);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sales.PostInvoiceAsync(draft.PublicId));
+
         Assert.True(await sales.CancelInvoiceAsync(invoice.PublicId, "returned"));
         Assert.Equal(10, (await app.Get<IInventoryService>().GetProductByPublicIdAsync(product.PublicId))!.CurrentStockQuantity);
         Assert.Equal(VoucherStatus.Cancelled, (await app.Get<IVoucherService>().GetVoucherByIdAsync(invoice.VoucherId!.Value))!.Status);
         Assert.Empty(await app.Get<IApplicationDbContext>().GeneralLedgerEntries.Where(g => g.VoucherId == invoice.VoucherId).ToListAsync());
-        Assert.Single(await sales.GetInvoicesAsync(status: InvoiceStatus.Cancelled));
+        Assert.Equal(2, (await sales.GetInvoicesAsync(status: InvoiceStatus.Cancelled)).Count); // with the draft
         Assert.Empty(await sales.GetInvoicesAsync(status: InvoiceStatus.Posted));
     }
 
@@ -124,6 +131,19 @@ public class TradingTests
         var deposit = await app.Get<IApplicationDbContext>().BankTransactions.SingleAsync();
         Assert.Equal(receipt.ReceiptNumber, deposit.ReferenceNo);
         Assert.Equal(155.3m, deposit.Amount);
+
+        // a draft invoice takes no receipt; paying more than is owed leaves the customer in credit
+        var draft = await sales.CreateInvoiceAsync(new CreateSalesInvoiceDto { CustomerId = customer.Id, InvoiceDate = DateTime.Now.Date, Lines = { new CreateSalesInvoiceLineDto { ProductId = service.Id, Quantity = 1, UnitPrice = 25 } } });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sales.CreateReceiptAsync(new CreateCustomerReceiptDto
+        {
+            CustomerId = customer.Id, BankCashAccountId = bank.Id, TotalAmount = 25, Allocations = { new ReceiptAllocationItemDto { SalesInvoiceId = draft.Id, Amount = 25 } }
+        }));
+        await sales.CreateReceiptAsync(new CreateCustomerReceiptDto
+        {
+            CustomerId = customer.Id, BankCashAccountId = bank.Id, TotalAmount = 100, Allocations = { new ReceiptAllocationItemDto { SalesInvoiceId = second.Id, Amount = 55.3m } }
+        });
+        Assert.Equal(-44.7m, (await sales.GetCustomerByPublicIdAsync(customer.PublicId))!.CurrentBalance);
+        Assert.Equal(-44.7m, await Balance(app, "1121"));
     }
 
     [Fact]
