@@ -251,6 +251,7 @@ public class TradingTests
         Assert.Equal("******4567", bank.AccountNumberMasked);
         var ledgerAccount = await app.Get<IAccountingService>().GetAccountByIdAsync(bank.AccountId);
         Assert.Equal("Cash and Bank", ledgerAccount.ParentAccountName);
+        Assert.Equal(("11110", "11111"), (ledgerAccount.Code, (await app.Get<IAccountingService>().GetAccountByIdAsync(till.AccountId)).Code)); // one code each, none drawn twice
         Assert.Equal(2, (await banking.GetAccountsAsync(1)).Count);
         Assert.Empty(await banking.GetAccountsAsync(2));
 

@@ -70,10 +70,12 @@ public class BankingService : IBankingService
         var parentGlAccount = await _context.Accounts
             .FirstAsync(a => a.TenantId == _tenantContext.TenantId && a.Code == "1110", cancellationToken);
 
+        // Each bank/cash ledger account takes the first free code from 11110 to 11198
+        var takenCodes = await _context.Accounts.Where(a => a.Code.StartsWith("111") && a.Code.Length == 5).Select(a => a.Code).ToListAsync(cancellationToken);
         var glAccount = new Account
         {
             TenantId = _tenantContext.TenantId,
-            Code = $"111{new Random().Next(10, 99)}",
+            Code = Enumerable.Range(10, 89).Select(n => $"111{n}").First(code => !takenCodes.Contains(code)),
             Name = dto.AccountName,
             AccountType = AccountType.Asset,
             AccountCategory = dto.AccountType == "Cash" ? AccountCategory.DetailCash : AccountCategory.DetailBank,
