@@ -65,9 +65,9 @@ namespace SaaS.Installer
                     catch { }
                 }
 
-                // Takes the first argument not starting with "/", so "--uninstall" or "-uninstall"
-                // would also be picked up as the folder; if the temp relaunch failed this is null.
-                UninstallerWindow uninstallerWindow = new UninstallerWindow(e.Args.FirstOrDefault(a => !a.StartsWith("/")));
+                // Takes the first argument that is no flag (none starts with "/" or "-"); if the temp
+                // relaunch failed this is null.
+                UninstallerWindow uninstallerWindow = new UninstallerWindow(e.Args.FirstOrDefault(a => !a.StartsWith("/") && !a.StartsWith("-")));
                 uninstallerWindow.Show();
                 return;
             }

@@ -67,7 +67,9 @@ namespace SaaS.Installer
 
             try
             {
-                string targetDir = TxtInstallPath.Text.Trim();
+                // A relative path or forward slashes are resolved to the full path, which the
+                // extraction below compares entries against.
+                string targetDir = Path.GetFullPath(TxtInstallPath.Text.Trim());
 
                 TxtStatus.Text = "Checking for running instances...";
                 ProgressBar.Value = 15;
@@ -170,10 +172,9 @@ namespace SaaS.Installer
                                 // Entries whose resolved path falls outside the target folder are
                                 // skipped and do not advance the progress display.
                                 string destinationPath = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
-                                // This prefix test uses the text box value as typed, so the
-                                // trimmed string must match the full path's spelling for entries
-                                // to extract.
-                                if (destinationPath.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase))
+                                // Both sides are full paths; the separator keeps a sibling such as
+                                // "SAcc2" from passing for "SAcc".
+                                if (destinationPath.StartsWith(Path.TrimEndingDirectorySeparator(targetDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 {
                                     // An empty entry name marks a directory entry in the zip.
                                     if (string.IsNullOrEmpty(entry.Name))
@@ -228,6 +229,9 @@ namespace SaaS.Installer
                         string dest = Path.Combine(targetDir, Path.GetFileName(file));
                         File.Copy(file, dest, true);
                     }
+                    // The running setup lands under the name the uninstall entry uses, even when
+                    // it was renamed on download.
+                    if (!File.Exists(uninstallerPath)) File.Copy(Environment.ProcessPath!, uninstallerPath);
                 }
                 catch { }
 

@@ -203,6 +203,9 @@ namespace SaaS.Installer
                 ProgressBar.Value = 100;
                 TxtStatus.Text = "✅ SAcc ERP has been uninstalled successfully!";
                 TxtStatus.Foreground = Brushes.MediumSeaGreen;
+                // The message waits for the user before the delayed removal starts, so the
+                // uninstaller closes within the removal's one-second delay.
+                MessageBox.Show("SAcc Accounting ERP has been successfully removed from your computer.", "Uninstall Complete", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 try
                 {
@@ -223,7 +226,6 @@ namespace SaaS.Installer
                 }
                 catch { }
 
-                MessageBox.Show("SAcc Accounting ERP has been successfully removed from your computer.", "Uninstall Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Close();
             }
             catch (Exception ex)
