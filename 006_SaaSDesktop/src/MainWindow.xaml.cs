@@ -802,13 +802,13 @@ public partial class MainWindow : Window
                 }
 
                 // Link to Sales/Purchases via robust VoucherId match
-                var linkedSales = await _context.SalesInvoices.FirstOrDefaultAsync(i => i.VoucherId == voucher.Id || (voucher.ReferenceNo != null && (voucher.ReferenceNo == i.InvoiceNumber || voucher.ReferenceNo.Contains(i.InvoiceNumber))));
+                var linkedSales = await _context.SalesInvoices.FirstOrDefaultAsync(i => i.VoucherId == voucher.Id || (voucher.ReferenceNo != null && voucher.ReferenceNo == i.InvoiceNumber));
                 if (linkedSales != null && linkedSales.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled)
                 {
                     await _salesService.CancelInvoiceAsync(linkedSales.PublicId, $"Cancelled via Voucher #{voucher.VoucherNumber}");
                 }
 
-                var linkedPurchase = await _context.PurchaseBills.FirstOrDefaultAsync(b => b.VoucherId == voucher.Id || (voucher.ReferenceNo != null && (voucher.ReferenceNo == b.BillNumber || voucher.ReferenceNo.Contains(b.BillNumber))));
+                var linkedPurchase = await _context.PurchaseBills.FirstOrDefaultAsync(b => b.VoucherId == voucher.Id || (voucher.ReferenceNo != null && voucher.ReferenceNo == b.BillNumber));
                 if (linkedPurchase != null && linkedPurchase.Status != SaaS.Domain.Enums.BillStatus.Cancelled)
                 {
                     await _purchaseService.CancelBillAsync(linkedPurchase.PublicId, $"Cancelled via Voucher #{voucher.VoucherNumber}");
@@ -850,7 +850,7 @@ public partial class MainWindow : Window
 
                 voucher.Status = SaaS.Domain.Enums.VoucherStatus.Cancelled;
                 voucher.CancelledBy = _tenantContext.UserName;
-                voucher.CancelledAtUtc = DateTime.Now;
+                voucher.CancelledAtUtc = DateTime.UtcNow;
                 voucher.CancellationReason = "Voided by user from desktop console";
                 
                 await _context.SaveChangesAsync();
@@ -1257,8 +1257,9 @@ public partial class MainWindow : Window
                 var v = await _context.Vouchers.FirstOrDefaultAsync(x => x.Id == id);
                 if (v != null) 
                 { 
-                    v.Status = SaaS.Domain.Enums.VoucherStatus.Cancelled; 
-                    await _context.SaveChangesAsync(); 
+                    // The voucher service cancels an unposted voucher and refuses a posted one,
+                    // whose ledger only Void or a reversal undoes
+                    await _voucherService.CancelVoucherAsync(v.PublicId, "Deleted from desktop console"); 
                 }
             }
             else if (_currentView == "Sales")
@@ -1266,8 +1267,8 @@ public partial class MainWindow : Window
                 var inv = await _context.SalesInvoices.FirstOrDefaultAsync(x => x.Id == id);
                 if (inv != null) 
                 { 
-                    inv.Status = SaaS.Domain.Enums.InvoiceStatus.Cancelled; 
-                    await _context.SaveChangesAsync(); 
+                    // The proper cancel path reverses the customer balance, stock and ledger
+                    await _salesService.CancelInvoiceAsync(inv.PublicId, "Deleted from desktop console"); 
                 }
             }
             else if (_currentView == "Purchases")
@@ -1275,8 +1276,8 @@ public partial class MainWindow : Window
                 var b = await _context.PurchaseBills.FirstOrDefaultAsync(x => x.Id == id);
                 if (b != null) 
                 { 
-                    b.Status = SaaS.Domain.Enums.BillStatus.Cancelled; 
-                    await _context.SaveChangesAsync(); 
+                    // The proper cancel path reverses the vendor balance, stock and ledger
+                    await _purchaseService.CancelBillAsync(b.PublicId, "Deleted from desktop console"); 
                 }
             }
 

@@ -182,10 +182,11 @@ public partial class MasterDeployerConsoleWindow : Window
     }
 
     /// <summary>
-    /// The export runs without the authentication check that guards the other actions.
+    /// The export runs behind the same authentication check that guards the other actions.
     /// </summary>
     private async void BtnExportExcel_Click(object sender, RoutedEventArgs e)
     {
+        if (!_isAuthenticated) return;
         try
         {
             string path = await _excelService.SyncAllDataToExcelAsync();

@@ -89,12 +89,17 @@ public partial class CustomerDialogWindow : Window
                     await _context.SaveChangesAsync();
                     MessageBox.Show("Customer updated successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
+                else
+                {
+                    MessageBox.Show("This customer no longer exists; nothing was saved.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
             }
             else
             {
                 var dto = new CreateCustomerDto
                 {
-                    Code = $"CUST-{DateTime.Now:mmss}",
+                    Code = $"CUST-{DateTime.Now:yyMMddHHmmss}",
                     Name = name,
                     Phone = TxtPhone.Text.Trim(),
                     Email = TxtEmail.Text.Trim(),

@@ -208,14 +208,20 @@ public partial class FiscalYearDialogWindow : Window
             try
             {
                 var dbPeriod = await _context.FiscalPeriods.FirstOrDefaultAsync(x => x.Id == period.Id);
-                // If the period no longer exists, nothing is saved. The list is still reloaded and
-                // the success message still appears.
+                // If the period no longer exists, nothing is saved, and the user is told so after
+                // the list is reloaded.
                 if (dbPeriod != null)
                 {
                     dbPeriod.Status = newStatus;
                     dbPeriod.LockReason = $"Status updated to {newStatus}";
-                    dbPeriod.LockedAtUtc = DateTime.Now;
+                    dbPeriod.LockedAtUtc = DateTime.UtcNow;
                     await _context.SaveChangesAsync();
+                }
+                else
+                {
+                    await LoadFiscalYearsAsync();
+                    MessageBox.Show($"Period '{period.Name}' no longer exists; nothing was changed.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 // The list is reloaded before the message box, so the new status is already
@@ -257,11 +263,17 @@ public partial class FiscalYearDialogWindow : Window
                     foreach (var per in dbYear.Periods)
                     {
                         per.Status = PeriodStatus.Closed;
-                        per.LockedAtUtc = DateTime.Now;
+                        per.LockedAtUtc = DateTime.UtcNow;
                     }
                     dbYear.IsClosed = true;
-                    dbYear.ClosedAtUtc = DateTime.Now;
+                    dbYear.ClosedAtUtc = DateTime.UtcNow;
                     await _context.SaveChangesAsync();
+                }
+                else
+                {
+                    MessageBox.Show($"Fiscal Year '{year.Name}' no longer exists; nothing was closed.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    await LoadFiscalYearsAsync();
+                    return;
                 }
 
                 MessageBox.Show($"Fiscal Year '{year.Name}' closed successfully.", "Year Closed", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -110,7 +110,25 @@ namespace SaaS.Desktop.Dialogs
                         Description = TxtDescription.Text.Trim()
                     };
 
-                    await _inventoryService.CreateProductAsync(dto);
+                    var created = await _inventoryService.CreateProductAsync(dto);
+                    if (stock > 0)
+                    {
+                        // The initial stock is booked as an adjustment into the first warehouse,
+                        // made as purchase posting makes it when none exists yet
+                        var warehouse = await _context.Warehouses.FirstOrDefaultAsync();
+                        if (warehouse == null)
+                        {
+                            var tenant = App.Services.GetRequiredService<ITenantContext>();
+                            warehouse = new Warehouse { TenantId = tenant.TenantId, BranchId = tenant.CurrentBranchId, Code = "WH-01", Name = "Main Central Warehouse", IsActive = true };
+                            _context.Warehouses.Add(warehouse);
+                            await _context.SaveChangesAsync();
+                        }
+                        await _inventoryService.AdjustStockAsync(new StockAdjustmentDto
+                        {
+                            WarehouseId = warehouse.Id, Reason = "Initial stock", AdjustmentType = SaaS.Domain.Enums.StockMovementType.AdjustmentIn,
+                            Lines = { new StockAdjustmentLineItemDto { ProductId = created.Id, PhysicalCount = stock } }
+                        });
+                    }
                     MessageBox.Show("Product created successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 

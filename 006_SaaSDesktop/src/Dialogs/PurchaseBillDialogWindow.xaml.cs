@@ -21,6 +21,8 @@ namespace SaaS.Desktop.Dialogs
         private readonly ITenantContext _tenantContext;
         private int? _sourceBillId;
         private readonly bool _isDuplicate;
+        private Guid? _sourceBillPublicId;
+        private PurchaseBillDto? _createdBill;
 
         public List<VendorLookupItem> VendorsList { get; private set; } = new();
         public List<ProductLookupItem> ProductsList { get; private set; } = new();
@@ -136,6 +138,7 @@ namespace SaaS.Desktop.Dialogs
                     var src = await db.PurchaseBills.Include(b => b.Lines).FirstOrDefaultAsync(b => b.Id == _sourceBillId.Value);
                     if (src != null)
                     {
+                        _sourceBillPublicId = src.PublicId;
                         CboVendor.SelectedValue = src.VendorId;
                         // In duplicate mode the invoice number gets a "-DUP" suffix and the notes
                         // name the source bill; when editing, both are copied unchanged.
@@ -204,15 +207,15 @@ namespace SaaS.Desktop.Dialogs
         }
 
         /// <summary>
-        /// This also fires when SelectedValue is set through the binding, including during prefill.
-        /// Because the source lines set ProductId before the cost text, their stored unit price
-        /// still wins over the catalog cost.
+        /// This also fires when SelectedValue is set through the binding, including during prefill,
+        /// with nothing removed; only a change from one product to another sets the cost, so a
+        /// source line's stored unit price stays.
         /// </summary>
         private void CboProduct_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (sender is ComboBox cb && cb.DataContext is BillLineModel line)
             {
-                if (cb.SelectedValue is int selectedProdId)
+                if (e.RemovedItems.Count > 0 && cb.SelectedValue is int selectedProdId)
                 {
                     var product = ProductsList.FirstOrDefault(x => x.Id == selectedProdId);
                     if (product != null)
@@ -287,10 +290,14 @@ namespace SaaS.Desktop.Dialogs
 
             try
             {
-                // Create and post are two separate calls. If posting fails, the error shows but
-                // the bill has already been created, and pressing save again creates another bill.
-                var bill = await _purchaseService.CreateBillAsync(dto);
+                // Create and post are two separate calls. If posting fails, the error shows and
+                // the bill stays created; pressing save again posts that bill, creating no other.
+                var bill = _createdBill ??= await _purchaseService.CreateBillAsync(dto);
                 await _purchaseService.PostBillAsync(bill.PublicId);
+                // Editing replaces the source bill: it is cancelled through the service, which
+                // reverses its stock, ledger and payable.
+                if (_sourceBillPublicId.HasValue && !_isDuplicate)
+                    await _purchaseService.CancelBillAsync(_sourceBillPublicId.Value, $"Replaced by Bill #{bill.BillNumber}");
 
                 MessageBox.Show($"Purchase Bill {bill.BillNumber} created and posted successfully! Total: ₨ {bill.GrandTotal:N2}.",
                     "Bill Created", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -25,6 +25,8 @@ namespace SaaS.Desktop.Dialogs
         private readonly ITenantContext _tenantContext;
         private int? _sourceInvoiceId;
         private readonly bool _isDuplicate;
+        private Guid? _sourceInvoicePublicId;
+        private SalesInvoiceDto? _createdInvoice;
 
         public List<CustomerLookupItem> CustomersList { get; private set; } = new();
         public List<ProductLookupItem> ProductsList { get; private set; } = new();
@@ -110,6 +112,7 @@ namespace SaaS.Desktop.Dialogs
 
                     if (srcInvoice != null)
                     {
+                        _sourceInvoicePublicId = srcInvoice.PublicId;
                         // Only active customers are in the list, so this matches only if the
                         // source customer is still active.
                         CboCustomer.SelectedValue = srcInvoice.CustomerId;
@@ -202,13 +205,15 @@ namespace SaaS.Desktop.Dialogs
             if (sender is ComboBox combo && combo.DataContext is InvoiceLineModel lineModel)
             {
                 // SelectedValue is null when nothing is selected, so the price is left unchanged.
-                if (combo.SelectedValue is int prodId)
+                // The binding's first selection (a new row, or a prefilled one) removes nothing
+                // and keeps the line's own price.
+                if (e.RemovedItems.Count > 0 && combo.SelectedValue is int prodId)
                 {
                     var product = ProductsList.FirstOrDefault(x => x.Id == prodId);
                     if (product != null)
                     {
-                        // Choosing a product replaces the unit price with that product's current
-                        // sales price, overwriting anything typed or prefilled.
+                        // Choosing another product replaces the unit price with that product's
+                        // current sales price, overwriting anything typed.
                         lineModel.UnitPriceText = product.SalesPrice.ToString("0.##");
                         RecalculateGrandTotal();
                     }
@@ -257,10 +262,15 @@ namespace SaaS.Desktop.Dialogs
             try
             {
                 // Create and post directly
-                var invoice = await _salesService.CreateInvoiceAsync(createDto);
+                var invoice = _createdInvoice ??= await _salesService.CreateInvoiceAsync(createDto);
                 // Posting is a separate call after creation. If it throws, the invoice has already
-                // been created, and the dialog stays open with the error.
+                // been created, and the dialog stays open with the error; saving again posts that
+                // invoice instead of creating another.
                 await _salesService.PostInvoiceAsync(invoice.PublicId);
+                // Editing replaces the source invoice: it is cancelled through the service, which
+                // reverses its stock, ledger and receivable.
+                if (_sourceInvoicePublicId.HasValue && !_isDuplicate)
+                    await _salesService.CancelInvoiceAsync(_sourceInvoicePublicId.Value, $"Replaced by Invoice #{invoice.InvoiceNumber}");
 
                 MessageBox.Show($"Sales Invoice {invoice.InvoiceNumber} created and posted successfully! Total: ₨ {invoice.GrandTotal:N2}.", "Invoice Created", MessageBoxButton.OK, MessageBoxImage.Information);
                 

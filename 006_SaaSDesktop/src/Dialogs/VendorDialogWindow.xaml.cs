@@ -88,14 +88,19 @@ namespace SaaS.Desktop.Dialogs
                         await _context.SaveChangesAsync();
                         MessageBox.Show("Vendor updated successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
+                    else
+                    {
+                        MessageBox.Show("This vendor no longer exists; nothing was saved.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                 }
                 else
                 {
-                    // The code takes only minutes and seconds of local time; a vendor created at
-                    // 14:07:32 gets "VEND-0732".
+                    // The code takes the local date and time to the second; a vendor created on
+                    // 2026-12-14 at 14:07:32 gets "VEND-261214140732".
                     var dto = new CreateVendorDto
                     {
-                        Code = $"VEND-{DateTime.Now:mmss}",
+                        Code = $"VEND-{DateTime.Now:yyMMddHHmmss}",
                         Name = name,
                         Phone = TxtPhone.Text.Trim(),
                         Email = TxtEmail.Text.Trim(),
@@ -107,8 +112,8 @@ namespace SaaS.Desktop.Dialogs
                     MessageBox.Show("Vendor created successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 
-                // This line is reached only when no exception was thrown, so the caller sees true
-                // only after a save attempt completed.
+                // This line is reached only when no exception was thrown and nothing was missing,
+                // so the caller sees true only after a save completed.
                 DialogResult = true;
                 Close();
             }

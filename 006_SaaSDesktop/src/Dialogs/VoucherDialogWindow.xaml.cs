@@ -329,6 +329,10 @@ namespace SaaS.Desktop.Dialogs
                             return;
                         }
 
+                        // Both saves below commit together or not at all, so a failed second save
+                        // leaves the old lines and ledger rows in place
+                        using var transaction = await db.BeginTransactionAsync();
+
                         // Update header fields
                         existingVoucher.VoucherType = vType;
                         existingVoucher.VoucherDate = voucherDate;
@@ -404,8 +408,9 @@ namespace SaaS.Desktop.Dialogs
                         }
 
                         // The second save writes the ledger rows; the voucher and line changes
-                        // were already saved by the first one.
+                        // were already saved by the first one, in the same transaction.
                         await db.SaveChangesAsync(); // Final synchronization commit
+                        await transaction.CommitAsync();
 
                         MessageBox.Show($"Voucher {existingVoucher.VoucherNumber} updated and General Ledger synchronized successfully!", "Voucher Updated", MessageBoxButton.OK, MessageBoxImage.Information);
                         DialogResult = true;

@@ -251,13 +251,16 @@ namespace SaaS.Desktop.Dialogs
             var paymentDate = DpPaymentDate.SelectedDate ?? DateTime.Now;
             var isCash = (CboPaymentMethod.SelectedItem as ComboBoxItem)?.Tag?.ToString() == "Cash";
 
+            // One submit at a time: a second click while this one awaits the database does nothing
+            BtnSubmitPayment.IsEnabled = false;
             try
             {
                 if (_isSalesInvoice)
                 {
                     // The document is reloaded at submit time rather than trusting the values
                     // cached at load, so the cancelled check and the balance arithmetic use
-                    // current data.
+                    // current data. The context tracks what it loaded before, so the rows are
+                    // read again from the database.
                     var invoice = await _context.SalesInvoices
                         .Include(x => x.Customer)
                         .FirstOrDefaultAsync(x => x.Id == _docId);
@@ -267,6 +270,8 @@ namespace SaaS.Desktop.Dialogs
                         MessageBox.Show("Sales Invoice record not found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
+                    await _context.Entry(invoice).ReloadAsync();
+                    if (invoice.Customer != null) await _context.Entry(invoice.Customer).ReloadAsync();
 
                     if (invoice.Status == InvoiceStatus.Cancelled)
                     {
@@ -342,18 +347,20 @@ namespace SaaS.Desktop.Dialogs
 
                     if (invoice.Customer != null)
                     {
-                        // The customer balance is clamped at zero, so an overpayment reduces it
-                        // only to zero and the excess is not carried as a credit.
-                        invoice.Customer.CurrentBalance = Math.Max(0, invoice.Customer.CurrentBalance - payAmount);
+                        // An overpayment takes the customer balance below zero, so the excess is
+                        // carried as a credit, as the ledger carries it.
+                        invoice.Customer.CurrentBalance -= payAmount;
                     }
 
                     // BankCashAccounts is looked up by the lookup item's Id, not its AccountId. It
                     // is tracked by the same context, so the balance change and the new
                     // BankTransaction are saved in the one SaveChangesAsync below. If the row is
-                    // missing, the voucher still stands but no bank transaction is logged.
+                    // missing, the voucher still stands but no bank transaction is logged. Its
+                    // balance is read again, so changes made since the load are kept.
                     var bankEntity = await _context.BankCashAccounts.FirstOrDefaultAsync(b => b.Id == selectedAccount.Id);
                     if (bankEntity != null)
                     {
+                        await _context.Entry(bankEntity).ReloadAsync();
                         bankEntity.CurrentBalance += payAmount;
                         _context.BankTransactions.Add(new BankTransaction
                         {
@@ -392,6 +399,8 @@ namespace SaaS.Desktop.Dialogs
                         MessageBox.Show("Purchase Bill record not found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
+                    await _context.Entry(bill).ReloadAsync();
+                    if (bill.Vendor != null) await _context.Entry(bill.Vendor).ReloadAsync();
 
                     if (bill.Status == BillStatus.Cancelled)
                     {
@@ -460,12 +469,13 @@ namespace SaaS.Desktop.Dialogs
 
                     if (bill.Vendor != null)
                     {
-                        bill.Vendor.CurrentBalance = Math.Max(0, bill.Vendor.CurrentBalance - payAmount);
+                        bill.Vendor.CurrentBalance -= payAmount;
                     }
 
                     var bankEntity = await _context.BankCashAccounts.FirstOrDefaultAsync(b => b.Id == selectedAccount.Id);
                     if (bankEntity != null)
                     {
+                        await _context.Entry(bankEntity).ReloadAsync();
                         // The bank balance is reduced without any check against available funds,
                         // so it can go negative.
                         bankEntity.CurrentBalance -= payAmount;
@@ -505,6 +515,10 @@ namespace SaaS.Desktop.Dialogs
                 // update errors carry their detail.
                 string details = ex.InnerException != null ? $"{ex.Message}\n\nDetails: {ex.InnerException.Message}" : ex.Message;
                 MessageBox.Show("Error processing payment: " + details, "Payment Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                BtnSubmitPayment.IsEnabled = true;
             }
         }
 
