@@ -257,7 +257,8 @@ public class AdministrationService : IAdministrationService
 
     private async Task EnsureAssignableAsync(List<Guid>? roleIds, List<int>? branchIds, int tenantId, CancellationToken cancellationToken)
     {
-        if (roleIds != null && await _context.Roles.CountAsync(r => roleIds.Contains(r.Id) && (r.TenantId == null || r.TenantId == tenantId), cancellationToken) != roleIds.Distinct().Count())
+        // The super admin's own role (what TenantContext.IsSuperAdmin reads) only a super admin hands on
+        if (roleIds != null && await _context.Roles.CountAsync(r => roleIds.Contains(r.Id) && (r.TenantId == tenantId || (r.TenantId == null && (r.Name != "SaaS Super Admin" || _tenantContext.IsSuperAdmin))), cancellationToken) != roleIds.Distinct().Count())
             throw new InvalidOperationException("One or more roles are not available to this tenant.");
         if (branchIds != null && await _context.Branches.IgnoreQueryFilters().CountAsync(b => branchIds.Contains(b.Id) && b.TenantId == tenantId, cancellationToken) != branchIds.Distinct().Count())
             throw new InvalidOperationException("One or more branches are not available to this tenant.");

@@ -149,9 +149,11 @@ public class ReportingAdministrationTests
         Assert.Empty(await admin.GetUsersAsync()); // the new tenant's admin is not tenant 1's
         var betaBranch = new Branch { TenantId = beta, Code = "B1", Name = "Beta Office" };
         var betaRole = new ApplicationRole { Id = Guid.NewGuid(), TenantId = beta, Name = "Beta Clerk" };
+        var superRole = new ApplicationRole { Id = Guid.NewGuid(), Name = "SaaS Super Admin", IsSystemRole = true };
         db.Branches.Add(betaBranch);
-        db.Roles.Add(betaRole);
+        db.Roles.AddRange(betaRole, superRole);
         await db.SaveChangesAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateUserAsync(new CreateUserDto { UserName = "x", Email = "x@acme.test", FullName = "X", Password = "p", RoleIds = { superRole.Id } }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateUserAsync(new CreateUserDto { UserName = "x", Email = "x@acme.test", FullName = "X", Password = "p", AssignedBranchIds = { betaBranch.Id } }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateUserAsync(new CreateUserDto { UserName = "x", Email = "x@acme.test", FullName = "X", Password = "p", RoleIds = { betaRole.Id } }));
         Assert.Empty(await admin.GetUsersAsync());
