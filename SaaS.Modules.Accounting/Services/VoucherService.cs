@@ -215,7 +215,7 @@ namespace SaaS.Modules.Accounting.Services
             // Numbers are drawn per series code, branch and calendar year of the voucher date.
             // They are drawn before the voucher is saved, so if the save fails, that number is
             // used up and not reused.
-            string vNumber = await _sequenceService.GetNextNumberAsync(seriesCode, targetBranchId, dto.VoucherDate.Year, cancellationToken);
+            string voucherNumber = await _sequenceService.GetNextNumberAsync(seriesCode, targetBranchId, dto.VoucherDate.Year, cancellationToken);
 
             // Create Voucher Entity
             var voucher = new Voucher
@@ -224,7 +224,7 @@ namespace SaaS.Modules.Accounting.Services
                 BranchId = targetBranchId,
                 FiscalYearId = fiscalPeriod.FiscalYearId,
                 FiscalPeriodId = fiscalPeriod.Id,
-                VoucherNumber = vNumber,
+                VoucherNumber = voucherNumber,
                 VoucherType = dto.VoucherType,
                 VoucherDate = dto.VoucherDate,
                 CurrencyCode = string.IsNullOrWhiteSpace(dto.CurrencyCode) ? _tenantContext.BaseCurrencyCode : dto.CurrencyCode,
