@@ -19,9 +19,5 @@ public partial interface IApplicationDbContext
     DbSet<StockMovement> StockMovements { get; }
     DbSet<SalesOrder> SalesOrders { get; }
     DbSet<SalesOrderLine> SalesOrderLines { get; }
-    /// <summary>
-    /// Fully qualified because ActivationKey is named through its namespace here rather than
-    /// relying on the using directive alone.
-    /// </summary>
-    DbSet<SaaS.Domain.Entities.Core.ActivationKey> ActivationKeys { get; }
+    DbSet<ActivationKey> ActivationKeys { get; }
 }
