@@ -110,7 +110,7 @@ public class PurchaseService : IPurchaseService
         await _context.SaveChangesAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
-            SaaS.Domain.Enums.AuditAction.Create,
+            AuditAction.Create,
             "Vendor",
             vendor.PublicId,
             vendor.Code,
@@ -139,8 +139,7 @@ public class PurchaseService : IPurchaseService
 
         if (status.HasValue)
         {
-            // Statuses are compared as integers.
-            query = query.Where(b => (int)b.Status == (int)status.Value);
+            query = query.Where(b => b.Status == status.Value);
         }
 
         // Newest bills come first, with Id breaking ties within the same date.
@@ -244,7 +243,7 @@ public class PurchaseService : IPurchaseService
         await _context.SaveChangesAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
-            SaaS.Domain.Enums.AuditAction.Create,
+            AuditAction.Create,
             "PurchaseBill",
             bill.PublicId,
             bill.BillNumber,
@@ -440,7 +439,7 @@ public class PurchaseService : IPurchaseService
             // Auditing happens after commit, so the audit call is not part of the posting
             // transaction, and a failure there rolls nothing back.
             await _auditService.LogAuditAsync(
-                SaaS.Domain.Enums.AuditAction.Post,
+                AuditAction.Post,
                 "PurchaseBill",
                 bill.PublicId,
                 bill.BillNumber,
@@ -544,7 +543,7 @@ public class PurchaseService : IPurchaseService
         await _context.SaveChangesAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
-            SaaS.Domain.Enums.AuditAction.Cancel,
+            AuditAction.Cancel,
             "PurchaseBill",
             bill.PublicId,
             bill.BillNumber,
@@ -764,7 +763,7 @@ public class PurchaseService : IPurchaseService
         await transaction.CommitAsync(cancellationToken);
 
         await _auditService.LogAuditAsync(
-            SaaS.Domain.Enums.AuditAction.Create,
+            AuditAction.Create,
             "VendorPayment",
             payment.PublicId,
             payment.PaymentNumber,
