@@ -32,7 +32,7 @@ namespace SaaS.Installer
         {
             if (_isCompleted) return;
 
-            var dialog = new Microsoft.Win32.OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = "Select Installation Directory for SAcc ERP:",
                 InitialDirectory = _targetDirectory
