@@ -176,12 +176,11 @@ public class SalesService : ISalesService
         int? branchId = _tenantContext.CurrentBranchId ?? branch?.Id;
 
         // Generate sequence number
-        string prefix = "INV";
-        var autoNumber = await _sequenceService.GetNextNumberAsync(prefix, branchId, dto.InvoiceDate.Year, cancellationToken);
+        var autoNumber = await _sequenceService.GetNextNumberAsync("INV", branchId, dto.InvoiceDate.Year, cancellationToken);
 
         var fiscalPeriod = await _context.FiscalPeriods.FirstOrDefaultAsync(p => p.StartDate <= dto.InvoiceDate && p.EndDate >= dto.InvoiceDate, cancellationToken);
 
-        var invoice = new Domain.Entities.SalesInvoice
+        var invoice = new SalesInvoice
         {
             TenantId = _tenantContext.TenantId,
             BranchId = branchId,
@@ -345,9 +344,9 @@ public class SalesService : ISalesService
             {
                 if (line.Product != null && !line.Product.IsServiceItem)
                 {
-                    decimal costP = line.Product.CostPrice > 0 ? line.Product.CostPrice : line.UnitPrice * 0.6m;
-                    decimal linesCost = line.Quantity * costP;
-                    totalCOGS += linesCost;
+                    decimal costPrice = line.Product.CostPrice > 0 ? line.Product.CostPrice : line.UnitPrice * 0.6m;
+                    decimal lineCost = line.Quantity * costPrice;
+                    totalCOGS += lineCost;
 
                     var ledger = new StockLedger
                     {
@@ -356,11 +355,11 @@ public class SalesService : ISalesService
                         WarehouseId = warehouseId,
                         ProductId = line.Product.Id,
                         MovementDate = invoice.InvoiceDate,
-                        MovementType = Domain.Enums.StockMovementType.Sale,
+                        MovementType = StockMovementType.Sale,
                         QuantityIn = 0,
                         QuantityOut = line.Quantity,
-                        UnitCost = costP,
-                        TotalCost = linesCost,
+                        UnitCost = costPrice,
+                        TotalCost = lineCost,
                         DocumentType = "SalesInvoice",
                         DocumentId = invoice.Id,
                         DocumentNumber = invoice.InvoiceNumber,
@@ -369,7 +368,7 @@ public class SalesService : ISalesService
                     _context.StockLedgers.Add(ledger);
 
                     line.Product.CurrentStockQuantity = Math.Max(0, line.Product.CurrentStockQuantity - line.Quantity);
-                    line.Product.CurrentValuation = Math.Max(0, line.Product.CurrentValuation - linesCost);
+                    line.Product.CurrentValuation = Math.Max(0, line.Product.CurrentValuation - lineCost);
                 }
             }
 
@@ -467,12 +466,12 @@ public class SalesService : ISalesService
         {
             if (wasPosted && line.Product != null && !line.Product.IsServiceItem)
             {
-                decimal costP = line.Product.CostPrice > 0 ? line.Product.CostPrice : line.UnitPrice * 0.6m;
-                decimal linesCost = line.Quantity * costP;
+                decimal costPrice = line.Product.CostPrice > 0 ? line.Product.CostPrice : line.UnitPrice * 0.6m;
+                decimal lineCost = line.Quantity * costPrice;
 
                 // Increase stock levels
                 line.Product.CurrentStockQuantity = line.Product.CurrentStockQuantity + line.Quantity;
-                line.Product.CurrentValuation = line.Product.CurrentValuation + linesCost;
+                line.Product.CurrentValuation = line.Product.CurrentValuation + lineCost;
 
                 var reversalLedger = new StockLedger
                 {
@@ -481,11 +480,11 @@ public class SalesService : ISalesService
                     WarehouseId = warehouseId,
                     ProductId = line.Product.Id,
                     MovementDate = DateTime.Now,
-                    MovementType = Domain.Enums.StockMovementType.CustomerReturn,
+                    MovementType = StockMovementType.CustomerReturn,
                     QuantityIn = line.Quantity,
                     QuantityOut = 0,
-                    UnitCost = costP,
-                    TotalCost = linesCost,
+                    UnitCost = costPrice,
+                    TotalCost = lineCost,
                     DocumentType = "SalesInvoiceReversal",
                     DocumentId = invoice.Id,
                     DocumentNumber = invoice.InvoiceNumber,
@@ -551,11 +550,10 @@ public class SalesService : ISalesService
         int branchId = _tenantContext.CurrentBranchId ?? branch?.Id ?? 1;
 
         // Generate receipt sequence
-        string prefix = "CR";
-        var autoNumber = await _sequenceService.GetNextNumberAsync(prefix, branchId, dto.ReceiptDate.Year, cancellationToken);
+        var autoNumber = await _sequenceService.GetNextNumberAsync("CR", branchId, dto.ReceiptDate.Year, cancellationToken);
 
         decimal allocatedTotal = dto.Allocations.Sum(a => a.Amount);
-        decimal unallocatedAmtCalc = dto.TotalAmount - allocatedTotal;
+        decimal unallocatedAmount = dto.TotalAmount - allocatedTotal;
 
         var receipt = new CustomerReceipt
         {
@@ -568,7 +566,7 @@ public class SalesService : ISalesService
             BankCashAccountId = dto.BankCashAccountId,
             TotalAmount = dto.TotalAmount,
             AllocatedAmount = allocatedTotal,
-            UnallocatedAmount = unallocatedAmtCalc,
+            UnallocatedAmount = unallocatedAmount,
             ReferenceNo = dto.ReferenceNo,
             ChequeNumber = dto.ChequeNumber,
             ChequeDate = dto.ChequeDate,
@@ -599,18 +597,16 @@ public class SalesService : ISalesService
                 AllocationDate = dto.ReceiptDate
             });
 
-            {
-                inv.PaidAmount += alloc.Amount;
-                inv.BalanceDue = Math.Max(0, inv.GrandTotal - inv.PaidAmount);
+            inv.PaidAmount += alloc.Amount;
+            inv.BalanceDue = Math.Max(0, inv.GrandTotal - inv.PaidAmount);
 
-                if (inv.BalanceDue == 0)
-                {
-                    inv.Status = InvoiceStatus.Paid;
-                }
-                else if (inv.PaidAmount > 0)
-                {
-                    inv.Status = InvoiceStatus.PartiallyPaid;
-                }
+            if (inv.BalanceDue == 0)
+            {
+                inv.Status = InvoiceStatus.Paid;
+            }
+            else if (inv.PaidAmount > 0)
+            {
+                inv.Status = InvoiceStatus.PartiallyPaid;
             }
         }
 
@@ -623,12 +619,12 @@ public class SalesService : ISalesService
         // Create Accounting Voucher
         var arAccount = await _context.Accounts.FirstOrDefaultAsync(a => (a.Code == "1121" || a.Code == "1120" || a.AccountCategory == AccountCategory.AccountsReceivable) && a.AllowDirectPosting && a.IsActive, cancellationToken);
         if (arAccount == null) arAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == AccountType.Asset && a.AllowDirectPosting && a.IsActive, cancellationToken);
-        int bankId = bankAccount.AccountId > 0 ? bankAccount.AccountId : (arAccount?.Id ?? 1);
+        int bankLedgerAccountId = bankAccount.AccountId > 0 ? bankAccount.AccountId : (arAccount?.Id ?? 1);
 
         var voucherDto = new CreateVoucherDto
         {
             BranchId = branchId,
-            VoucherType = dto.PaymentMethod == Domain.Enums.PaymentMethod.BankTransfer ? VoucherType.BankReceipt : VoucherType.CashReceipt,
+            VoucherType = dto.PaymentMethod == PaymentMethod.BankTransfer ? VoucherType.BankReceipt : VoucherType.CashReceipt,
             VoucherDate = dto.ReceiptDate,
             ReferenceNo = autoNumber,
             Narration = $"Customer Receipt from {customer.Name} ({autoNumber})",
@@ -636,14 +632,14 @@ public class SalesService : ISalesService
             {
                 new CreateVoucherLineDto
                 {
-                    AccountId = bankId,
+                    AccountId = bankLedgerAccountId,
                     DebitAmount = dto.TotalAmount,
                     CreditAmount = 0,
                     Narration = $"Receipt into {bankAccount.AccountName}"
                 },
                 new CreateVoucherLineDto
                 {
-                    AccountId = arAccount?.Id ?? bankId,
+                    AccountId = arAccount?.Id ?? bankLedgerAccountId,
                     DebitAmount = 0,
                     CreditAmount = dto.TotalAmount,
                     CustomerId = customer.Id,
@@ -692,7 +688,7 @@ public class SalesService : ISalesService
         return receipt;
     }
 
-    private static SalesInvoiceDto MapToDto(Domain.Entities.SalesInvoice i)
+    private static SalesInvoiceDto MapToDto(SalesInvoice i)
     {
         return new SalesInvoiceDto
         {
