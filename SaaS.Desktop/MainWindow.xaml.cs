@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using SaaS.Application.DTOs;
 using SaaS.Application.Interfaces;
+using SaaS.Domain.Enums;
 using SaaS.Desktop.Dialogs;
 
 namespace SaaS.Desktop;
@@ -180,10 +181,10 @@ public partial class MainWindow : Window
             GridTopCustomers.ItemsSource = metrics.TopCustomers;
 
             // Modern Revenue vs Expense vs Profit Bar Chart scaled dynamically
-            decimal maxRevGrouping = Math.Max(metrics.MonthRevenue, Math.Max(metrics.MonthExpense, Math.Max(metrics.MonthNetProfit, 1)));
-            BarRevenue.Width = Math.Max(12, (double)(metrics.MonthRevenue / maxRevGrouping) * 280);
-            BarExpense.Width = Math.Max(12, (double)(metrics.MonthExpense / maxRevGrouping) * 280);
-            BarProfit.Width = Math.Max(12, (double)(Math.Max(0, metrics.MonthNetProfit) / maxRevGrouping) * 280);
+            decimal barScaleMax = Math.Max(metrics.MonthRevenue, Math.Max(metrics.MonthExpense, Math.Max(metrics.MonthNetProfit, 1)));
+            BarRevenue.Width = Math.Max(12, (double)(metrics.MonthRevenue / barScaleMax) * 280);
+            BarExpense.Width = Math.Max(12, (double)(metrics.MonthExpense / barScaleMax) * 280);
+            BarProfit.Width = Math.Max(12, (double)(Math.Max(0, metrics.MonthNetProfit) / barScaleMax) * 280);
 
             decimal marginPct = metrics.MonthRevenue > 0 ? (metrics.MonthNetProfit / metrics.MonthRevenue) * 100 : 0;
             decimal expRatio = metrics.MonthRevenue > 0 ? (metrics.MonthExpense / metrics.MonthRevenue) * 100 : 0;
@@ -337,23 +338,23 @@ public partial class MainWindow : Window
                     // Apply section filter
                     if (_coaFilter == "Assets")
                     {
-                        allAccounts = allAccounts.Where(a => a.AccountType == SaaS.Domain.Enums.AccountType.Asset).ToList();
+                        allAccounts = allAccounts.Where(a => a.AccountType == AccountType.Asset).ToList();
                     }
                     else if (_coaFilter == "Liabilities")
                     {
-                        allAccounts = allAccounts.Where(a => a.AccountType == SaaS.Domain.Enums.AccountType.Liability).ToList();
+                        allAccounts = allAccounts.Where(a => a.AccountType == AccountType.Liability).ToList();
                     }
                     else if (_coaFilter == "Equity")
                     {
-                        allAccounts = allAccounts.Where(a => a.AccountType == SaaS.Domain.Enums.AccountType.Equity).ToList();
+                        allAccounts = allAccounts.Where(a => a.AccountType == AccountType.Equity).ToList();
                     }
                     else if (_coaFilter == "Revenue")
                     {
-                        allAccounts = allAccounts.Where(a => a.AccountType == SaaS.Domain.Enums.AccountType.Revenue).ToList();
+                        allAccounts = allAccounts.Where(a => a.AccountType == AccountType.Revenue).ToList();
                     }
                     else if (_coaFilter == "Expense")
                     {
-                        allAccounts = allAccounts.Where(a => a.AccountType == SaaS.Domain.Enums.AccountType.Expense).ToList();
+                        allAccounts = allAccounts.Where(a => a.AccountType == AccountType.Expense).ToList();
                     }
                     
                     _currentRawData = allAccounts.Select(a => new { a.Id, a.Code, a.Name, AccountType = a.AccountType.ToString(), AccountCategory = a.AccountCategory.ToString(), OpeningBalance = $"₨ {a.OpeningBalance:N2}", CurrentBalance = $"₨ {a.CurrentBalance:N2}", ControlType = a.AllowDirectPosting ? "Posting Account" : "Header Head", Status = a.IsActive ? "Active" : "Inactive" }).ToList();
@@ -364,18 +365,18 @@ public partial class MainWindow : Window
                     TxtGridHeader.Text = "Double-Entry Transaction Vouchers (JV, CPV, CRV, BPV, BRV, CV, PV, SV, DNV, CNV, OBV, ADJ)";
                     
                     var vouchersQuery = _context.Vouchers.AsQueryable();
-                    int stat = CboStatusFilter?.SelectedIndex ?? 0;
-                    if (stat == 0) // Active
+                    int voucherFilter = CboStatusFilter?.SelectedIndex ?? 0;
+                    if (voucherFilter == 0) // Active
                     {
-                        vouchersQuery = vouchersQuery.Where(v => v.Status != SaaS.Domain.Enums.VoucherStatus.Cancelled);
+                        vouchersQuery = vouchersQuery.Where(v => v.Status != VoucherStatus.Cancelled);
                     }
-                    else if (stat == 1) // Cancelled
+                    else if (voucherFilter == 1) // Cancelled
                     {
-                        vouchersQuery = vouchersQuery.Where(v => v.Status == SaaS.Domain.Enums.VoucherStatus.Cancelled);
+                        vouchersQuery = vouchersQuery.Where(v => v.Status == VoucherStatus.Cancelled);
                     }
                     
                     var vouchers = await vouchersQuery.OrderByDescending(v => v.VoucherDate).ThenByDescending(v => v.Id).ToListAsync();
-                    _currentRawData = vouchers.Select(v => new { v.Id, v.VoucherNumber, VoucherType = v.VoucherType.ToString(), VoucherDate = v.VoucherDate.ToString("yyyy-MM-dd"), TotalDebit = $"₨ {v.TotalDebit:N2}", TotalCredit = $"₨ {v.TotalCredit:N2}", Status = v.Status == SaaS.Domain.Enums.VoucherStatus.Cancelled ? "Cancelled" : v.Status.ToString(), Reference = v.ReferenceNo ?? "-", Description = v.Narration ?? "-" }).ToList();
+                    _currentRawData = vouchers.Select(v => new { v.Id, v.VoucherNumber, VoucherType = v.VoucherType.ToString(), VoucherDate = v.VoucherDate.ToString("yyyy-MM-dd"), TotalDebit = $"₨ {v.TotalDebit:N2}", TotalCredit = $"₨ {v.TotalCredit:N2}", Status = v.Status == VoucherStatus.Cancelled ? "Cancelled" : v.Status.ToString(), Reference = v.ReferenceNo ?? "-", Description = v.Narration ?? "-" }).ToList();
                     break;
 
                 case "Sales":
@@ -389,22 +390,22 @@ public partial class MainWindow : Window
                     if (salesFilter == 1)
                     {
                         // Unpaid Only
-                        allInvoices = allInvoices.Where(i => i.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled && i.PaidAmount == 0 && i.BalanceDue > 0).ToList();
+                        allInvoices = allInvoices.Where(i => i.Status != InvoiceStatus.Cancelled && i.PaidAmount == 0 && i.BalanceDue > 0).ToList();
                     }
                     else if (salesFilter == 2)
                     {
                         // Partially Paid
-                        allInvoices = allInvoices.Where(i => i.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled && i.PaidAmount > 0 && i.BalanceDue > 0).ToList();
+                        allInvoices = allInvoices.Where(i => i.Status != InvoiceStatus.Cancelled && i.PaidAmount > 0 && i.BalanceDue > 0).ToList();
                     }
                     else if (salesFilter == 3)
                     {
                         // Fully Paid
-                        allInvoices = allInvoices.Where(i => i.Status == SaaS.Domain.Enums.InvoiceStatus.Paid || (i.BalanceDue <= 0 && i.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled)).ToList();
+                        allInvoices = allInvoices.Where(i => i.Status == InvoiceStatus.Paid || (i.BalanceDue <= 0 && i.Status != InvoiceStatus.Cancelled)).ToList();
                     }
                     else if (salesFilter == 4)
                     {
                         // Overdue Invoices
-                        allInvoices = allInvoices.Where(i => i.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled && i.DueDate.Date < today && i.BalanceDue > 0).ToList();
+                        allInvoices = allInvoices.Where(i => i.Status != InvoiceStatus.Cancelled && i.DueDate.Date < today && i.BalanceDue > 0).ToList();
                     }
                     
                     _currentRawData = allInvoices.Select(i => new { 
@@ -416,7 +417,7 @@ public partial class MainWindow : Window
                         GrandTotal = $"₨ {i.GrandTotal:N2}", 
                         Paid = $"₨ {i.PaidAmount:N2}", 
                         Due = $"₨ {i.BalanceDue:N2}", 
-                        Status = i.Status == SaaS.Domain.Enums.InvoiceStatus.Cancelled 
+                        Status = i.Status == InvoiceStatus.Cancelled 
                             ? "Cancelled" 
                             : (i.BalanceDue <= 0 
                                 ? "Paid" 
@@ -439,26 +440,26 @@ public partial class MainWindow : Window
                     var allBills = await _purchaseService.GetBillsAsync(null, null);
                     DateTime pToday = DateTime.Today;
                     
-                    int purFilter = CboStatusFilter?.SelectedIndex ?? 0;
-                    if (purFilter == 1)
+                    int purchaseFilter = CboStatusFilter?.SelectedIndex ?? 0;
+                    if (purchaseFilter == 1)
                     {
                         // Unpaid Only
-                        allBills = allBills.Where(b => b.Status != SaaS.Domain.Enums.BillStatus.Cancelled && b.PaidAmount == 0 && b.BalanceDue > 0).ToList();
+                        allBills = allBills.Where(b => b.Status != BillStatus.Cancelled && b.PaidAmount == 0 && b.BalanceDue > 0).ToList();
                     }
-                    else if (purFilter == 2)
+                    else if (purchaseFilter == 2)
                     {
                         // Partially Paid
-                        allBills = allBills.Where(b => b.Status != SaaS.Domain.Enums.BillStatus.Cancelled && b.PaidAmount > 0 && b.BalanceDue > 0).ToList();
+                        allBills = allBills.Where(b => b.Status != BillStatus.Cancelled && b.PaidAmount > 0 && b.BalanceDue > 0).ToList();
                     }
-                    else if (purFilter == 3)
+                    else if (purchaseFilter == 3)
                     {
                         // Fully Paid
-                        allBills = allBills.Where(b => b.Status == SaaS.Domain.Enums.BillStatus.Paid || (b.BalanceDue <= 0 && b.Status != SaaS.Domain.Enums.BillStatus.Cancelled)).ToList();
+                        allBills = allBills.Where(b => b.Status == BillStatus.Paid || (b.BalanceDue <= 0 && b.Status != BillStatus.Cancelled)).ToList();
                     }
-                    else if (purFilter == 4)
+                    else if (purchaseFilter == 4)
                     {
                         // Overdue Bills
-                        allBills = allBills.Where(b => b.Status != SaaS.Domain.Enums.BillStatus.Cancelled && b.DueDate.Date < pToday && b.BalanceDue > 0).ToList();
+                        allBills = allBills.Where(b => b.Status != BillStatus.Cancelled && b.DueDate.Date < pToday && b.BalanceDue > 0).ToList();
                     }
                     
                     _currentRawData = allBills.Select(b => new { 
@@ -470,7 +471,7 @@ public partial class MainWindow : Window
                         GrandTotal = $"₨ {b.GrandTotal:N2}", 
                         Paid = $"₨ {b.PaidAmount:N2}", 
                         Due = $"₨ {b.BalanceDue:N2}", 
-                        Status = b.Status == SaaS.Domain.Enums.BillStatus.Cancelled 
+                        Status = b.Status == BillStatus.Cancelled 
                             ? "Cancelled" 
                             : (b.BalanceDue <= 0 
                                 ? "Paid" 
@@ -745,7 +746,7 @@ public partial class MainWindow : Window
             {
                 var invoice = await _context.SalesInvoices.Include(i => i.Customer).FirstOrDefaultAsync(i => i.Id == id);
                 if (invoice == null) { MessageBox.Show("Sales Invoice record could not be found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
-                if (invoice.Status == SaaS.Domain.Enums.InvoiceStatus.Cancelled) { MessageBox.Show($"Invoice #{invoice.InvoiceNumber} is already Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+                if (invoice.Status == InvoiceStatus.Cancelled) { MessageBox.Show($"Invoice #{invoice.InvoiceNumber} is already Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
 
                 if (MessageBox.Show($"🚫 Are you sure you want to CANCEL Sales Invoice #{invoice.InvoiceNumber}?\n\n" + 
                     $"• Customer: {invoice.Customer?.Name}\n" + 
@@ -765,7 +766,7 @@ public partial class MainWindow : Window
             {
                 var bill = await _context.PurchaseBills.Include(b => b.Vendor).FirstOrDefaultAsync(b => b.Id == id);
                 if (bill == null) { MessageBox.Show("Purchase Bill record could not be found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
-                if (bill.Status == SaaS.Domain.Enums.BillStatus.Cancelled) { MessageBox.Show($"Purchase Bill #{bill.BillNumber} is already Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+                if (bill.Status == BillStatus.Cancelled) { MessageBox.Show($"Purchase Bill #{bill.BillNumber} is already Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
 
                 if (MessageBox.Show($"🚫 Are you sure you want to CANCEL Purchase Bill #{bill.BillNumber}?\n\n" + 
                     $"• Supplier: {bill.Vendor?.Name}\n" + 
@@ -789,7 +790,7 @@ public partial class MainWindow : Window
                     .FirstOrDefaultAsync(v => v.Id == id);
 
                 if (voucher == null) { MessageBox.Show("Voucher record could not be found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
-                if (voucher.Status == SaaS.Domain.Enums.VoucherStatus.Cancelled) { MessageBox.Show($"Voucher #{voucher.VoucherNumber} is already Voided / Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+                if (voucher.Status == VoucherStatus.Cancelled) { MessageBox.Show($"Voucher #{voucher.VoucherNumber} is already Voided / Cancelled.", "Notice", MessageBoxButton.OK, MessageBoxImage.Information); return; }
 
                 if (MessageBox.Show($"🚫 Are you sure you want to VOID / CANCEL Voucher #{voucher.VoucherNumber}?\n\n" + 
                     $"• Type: {voucher.VoucherType}\n" + 
@@ -803,13 +804,13 @@ public partial class MainWindow : Window
 
                 // Link to Sales/Purchases via robust VoucherId match
                 var linkedSales = await _context.SalesInvoices.FirstOrDefaultAsync(i => i.VoucherId == voucher.Id || (voucher.ReferenceNo != null && voucher.ReferenceNo == i.InvoiceNumber));
-                if (linkedSales != null && linkedSales.Status != SaaS.Domain.Enums.InvoiceStatus.Cancelled)
+                if (linkedSales != null && linkedSales.Status != InvoiceStatus.Cancelled)
                 {
                     await _salesService.CancelInvoiceAsync(linkedSales.PublicId, $"Cancelled via Voucher #{voucher.VoucherNumber}");
                 }
 
                 var linkedPurchase = await _context.PurchaseBills.FirstOrDefaultAsync(b => b.VoucherId == voucher.Id || (voucher.ReferenceNo != null && voucher.ReferenceNo == b.BillNumber));
-                if (linkedPurchase != null && linkedPurchase.Status != SaaS.Domain.Enums.BillStatus.Cancelled)
+                if (linkedPurchase != null && linkedPurchase.Status != BillStatus.Cancelled)
                 {
                     await _purchaseService.CancelBillAsync(linkedPurchase.PublicId, $"Cancelled via Voucher #{voucher.VoucherNumber}");
                 }
@@ -831,13 +832,13 @@ public partial class MainWindow : Window
                 _context.BankTransactions.RemoveRange(linkedBankTxns);
 
                 // Account balances & GL reversal when voiding posted voucher
-                if (voucher.Status == SaaS.Domain.Enums.VoucherStatus.Posted)
+                if (voucher.Status == VoucherStatus.Posted)
                 {
                     foreach (var l in voucher.Lines)
                     {
                         if (l.Account != null)
                         {
-                            if (l.Account.AccountType is SaaS.Domain.Enums.AccountType.Asset or SaaS.Domain.Enums.AccountType.Expense)
+                            if (l.Account.AccountType is AccountType.Asset or AccountType.Expense)
                                 l.Account.CurrentBalance -= (l.BaseDebitAmount - l.BaseCreditAmount);
                             else
                                 l.Account.CurrentBalance -= (l.BaseCreditAmount - l.BaseDebitAmount);
@@ -848,7 +849,7 @@ public partial class MainWindow : Window
                     _context.GeneralLedgerEntries.RemoveRange(relatedGLs);
                 }
 
-                voucher.Status = SaaS.Domain.Enums.VoucherStatus.Cancelled;
+                voucher.Status = VoucherStatus.Cancelled;
                 voucher.CancelledBy = _tenantContext.UserName;
                 voucher.CancelledAtUtc = DateTime.UtcNow;
                 voucher.CancellationReason = "Voided by user from desktop console";
@@ -1054,8 +1055,8 @@ public partial class MainWindow : Window
                 case "GeneralLedger":
                     var glAccounts = await _accountingService.GetFlatAccountsAsync(null, null, true);
                     var selectedAccount = glAccounts.FirstOrDefault(a => a.AllowDirectPosting) ?? glAccounts.FirstOrDefault();
-                    int debitAccId = selectedId ?? selectedAccount?.Id ?? 1;
-                    var glReport = await _reportingService.GetGeneralLedgerReportAsync(debitAccId, new DateTime(DateTime.Now.Year, 1, 1), DateTime.Today);
+                    int ledgerAccountId = selectedId ?? selectedAccount?.Id ?? 1;
+                    var glReport = await _reportingService.GetGeneralLedgerReportAsync(ledgerAccountId, new DateTime(DateTime.Now.Year, 1, 1), DateTime.Today);
                     pdfBytes = _pdfGenerator.GenerateGeneralLedgerPdf(glReport, companyName);
                     fileName = $"GeneralLedger_{glReport.AccountCode}_{DateTime.Now:yyyyMMdd}.pdf";
                     break;
@@ -1369,7 +1370,7 @@ public partial class MainWindow : Window
                     File.Copy(sourcePath, backupFile, true);
 
                     // Also save a copy to Desktop or an external drive chosen by the user
-                    var saveDialog = new Microsoft.Win32.SaveFileDialog
+                    var saveDialog = new SaveFileDialog
                     {
                         Title = "Save Extra Backup Copy to Desktop / External Drive",
                         FileName = $"SAcc_Accounting_Backup_{DateTime.Now:yyyyMMdd_HHmm}.db",
@@ -1397,7 +1398,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                var openDialog = new Microsoft.Win32.OpenFileDialog
+                var openDialog = new OpenFileDialog
                 {
                     Title = "Select SAcc SQLite Database Backup to Restore",
                     Filter = "SQLite Database (*.db)|*.db|All Files (*.*)|*.*",

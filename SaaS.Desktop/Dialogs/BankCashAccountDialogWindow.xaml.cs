@@ -119,7 +119,7 @@ public partial class BankCashAccountDialogWindow : Window
         // typed earlier is still saved.
         var bankName = TxtBankName.Text.Trim();
         var branch = TxtBranchName.Text.Trim();
-        var accNo = TxtAccountNumber.Text.Trim();
+        var accountNumber = TxtAccountNumber.Text.Trim();
         var iban = TxtIBAN.Text.Trim();
         var swift = TxtSwiftCode.Text.Trim();
         // The parse result is ignored: empty or unparsable input leaves the balance at 0.
@@ -137,7 +137,7 @@ public partial class BankCashAccountDialogWindow : Window
                     account.CurrencyCode = currencyCode;
                     account.BankName = bankName;
                     account.BranchName = branch;
-                    account.AccountNumberMasked = accNo;
+                    account.AccountNumberMasked = accountNumber;
                     account.IBAN = iban;
                     account.SwiftCode = swift;
                     // An indeterminate checkbox counts as active.
@@ -156,7 +156,7 @@ public partial class BankCashAccountDialogWindow : Window
                     CurrencyCode = currencyCode,
                     BankName = bankName,
                     BranchName = branch,
-                    AccountNumber = accNo,
+                    AccountNumber = accountNumber,
                     IBAN = iban,
                     SwiftCode = swift,
                     OpeningBalance = balance

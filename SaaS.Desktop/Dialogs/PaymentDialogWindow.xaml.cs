@@ -280,15 +280,15 @@ namespace SaaS.Desktop.Dialogs
                     }
 
                     // Find AR Account (receivable category, then 1120 / 1121 / 1102 or "Receivable", then any asset)
-                    var arAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.AccountCategory == SaaS.Domain.Enums.AccountCategory.AccountsReceivable && a.AllowDirectPosting && a.IsActive)
+                    var arAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.AccountCategory == AccountCategory.AccountsReceivable && a.AllowDirectPosting && a.IsActive)
                                  ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.Code == "1120" || a.Code == "1121" || a.Code == "1102" || a.Name.Contains("Receivable")) && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == SaaS.Domain.Enums.AccountType.Asset && a.AllowDirectPosting && a.IsActive);
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == AccountType.Asset && a.AllowDirectPosting && a.IsActive);
 
                     // Get GL Account (Bank/Cash)
                     var cashAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.Id == selectedAccount.AccountId && a.IsActive && a.AllowDirectPosting)
                                  ?? await _context.Accounts.FirstOrDefaultAsync(a => a.Code == (isCash ? "1111" : "1112") && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.AccountCategory == SaaS.Domain.Enums.AccountCategory.Cash || a.AccountCategory == SaaS.Domain.Enums.AccountCategory.Bank) && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == SaaS.Domain.Enums.AccountType.Asset && a.AllowDirectPosting && a.IsActive);
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.AccountCategory == AccountCategory.Cash || a.AccountCategory == AccountCategory.Bank) && a.AllowDirectPosting && a.IsActive)
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == AccountType.Asset && a.AllowDirectPosting && a.IsActive);
 
                     if (cashAccount == null || arAccount == null)
                     {
@@ -409,15 +409,15 @@ namespace SaaS.Desktop.Dialogs
                     }
 
                     // Find AP Account (payable category, then 2110 / 2111 / 2102 or "Payable", then any liability)
-                    var apAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.AccountCategory == SaaS.Domain.Enums.AccountCategory.AccountsPayable && a.AllowDirectPosting && a.IsActive)
+                    var apAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.AccountCategory == AccountCategory.AccountsPayable && a.AllowDirectPosting && a.IsActive)
                                  ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.Code == "2110" || a.Code == "2111" || a.Code == "2102" || a.Name.Contains("Payable")) && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == SaaS.Domain.Enums.AccountType.Liability && a.AllowDirectPosting && a.IsActive);
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == AccountType.Liability && a.AllowDirectPosting && a.IsActive);
 
                     // Get GL Account (Bank/Cash)
                     var cashAccount = await _context.Accounts.FirstOrDefaultAsync(a => a.Id == selectedAccount.AccountId && a.IsActive && a.AllowDirectPosting)
                                  ?? await _context.Accounts.FirstOrDefaultAsync(a => a.Code == (isCash ? "1111" : "1112") && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.AccountCategory == SaaS.Domain.Enums.AccountCategory.Cash || a.AccountCategory == SaaS.Domain.Enums.AccountCategory.Bank) && a.AllowDirectPosting && a.IsActive)
-                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == SaaS.Domain.Enums.AccountType.Asset && a.AllowDirectPosting && a.IsActive);
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => (a.AccountCategory == AccountCategory.Cash || a.AccountCategory == AccountCategory.Bank) && a.AllowDirectPosting && a.IsActive)
+                                 ?? await _context.Accounts.FirstOrDefaultAsync(a => a.AccountType == AccountType.Asset && a.AllowDirectPosting && a.IsActive);
 
                     if (cashAccount == null || apAccount == null)
                     {

@@ -135,30 +135,30 @@ namespace SaaS.Desktop.Dialogs
                     // services' contexts.
                     using var scope = App.Services.CreateScope();
                     var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-                    var src = await db.PurchaseBills.Include(b => b.Lines).FirstOrDefaultAsync(b => b.Id == _sourceBillId.Value);
-                    if (src != null)
+                    var sourceBill = await db.PurchaseBills.Include(b => b.Lines).FirstOrDefaultAsync(b => b.Id == _sourceBillId.Value);
+                    if (sourceBill != null)
                     {
-                        _sourceBillPublicId = src.PublicId;
-                        CboVendor.SelectedValue = src.VendorId;
+                        _sourceBillPublicId = sourceBill.PublicId;
+                        CboVendor.SelectedValue = sourceBill.VendorId;
                         // In duplicate mode the invoice number gets a "-DUP" suffix and the notes
                         // name the source bill; when editing, both are copied unchanged.
-                        TxtVendorInvNo.Text  = _isDuplicate ? src.VendorInvoiceNo + "-DUP" : src.VendorInvoiceNo;
-                        TxtNotes.Text        = _isDuplicate ? "[Duplicate of #" + src.BillNumber + "] " + src.Notes : src.Notes;
+                        TxtVendorInvNo.Text  = _isDuplicate ? sourceBill.VendorInvoiceNo + "-DUP" : sourceBill.VendorInvoiceNo;
+                        TxtNotes.Text        = _isDuplicate ? "[Duplicate of #" + sourceBill.BillNumber + "] " + sourceBill.Notes : sourceBill.Notes;
                         Lines.Clear();
-                        foreach (var srcLine in src.Lines)
+                        foreach (var sourceLine in sourceBill.Lines)
                         {
-                            var nl = CreateNewLine();
+                            var newLine = CreateNewLine();
                             // A source line whose product is missing or no longer active falls
                             // back to the first listed product, so the combo never holds an
                             // unknown id. Quantity and cost still come from the source line.
-                            if (srcLine.ProductId.HasValue && ProductsList.Any(p => p.Id == srcLine.ProductId.Value))
-                                nl.ProductId = srcLine.ProductId.Value;
-                            else if (ProductsList.Any()) nl.ProductId = ProductsList.First().Id;
+                            if (sourceLine.ProductId.HasValue && ProductsList.Any(p => p.Id == sourceLine.ProductId.Value))
+                                newLine.ProductId = sourceLine.ProductId.Value;
+                            else if (ProductsList.Any()) newLine.ProductId = ProductsList.First().Id;
                             // The "0.##" format drops trailing zeros but rounds to two places, so
                             // a stored 1.125 comes back as "1.13".
-                            nl.QuantityText = srcLine.Quantity.ToString("0.##");
-                            nl.UnitCostText = srcLine.UnitPrice.ToString("0.##");
-                            Lines.Add(nl);
+                            newLine.QuantityText = sourceLine.Quantity.ToString("0.##");
+                            newLine.UnitCostText = sourceLine.UnitPrice.ToString("0.##");
+                            Lines.Add(newLine);
                         }
                         RecalculateGrandTotal();
                         // Returning here skips the default starting line, so a prefilled bill

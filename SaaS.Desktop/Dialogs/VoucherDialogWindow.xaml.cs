@@ -68,8 +68,8 @@ namespace SaaS.Desktop.Dialogs
                 // simply omits customers or vendors in that case.
                 if (salesService != null)
                 {
-                    var custs = await salesService.GetCustomersAsync();
-                    foreach (var c in custs.Where(x => x.IsActive))
+                    var customers = await salesService.GetCustomersAsync();
+                    foreach (var c in customers.Where(x => x.IsActive))
                         partyList.Add(new PayeePartyItem { Name = $"[Customer] {c.Name}", Type = "Customer", CustomerId = c.Id });
                 }
                 if (purchaseService != null)
@@ -305,7 +305,7 @@ namespace SaaS.Desktop.Dialogs
                 return;
             }
 
-            var vType = ParseSelectedVoucherType();
+            var voucherType = ParseSelectedVoucherType();
             string voucherHeaderNarration = TxtNarration.Text.Trim();
             // A party chosen from the list is stored with its "[Customer] " or "[Vendor] " prefix,
             // while typed text is stored as entered.
@@ -334,7 +334,7 @@ namespace SaaS.Desktop.Dialogs
                         using var transaction = await db.BeginTransactionAsync();
 
                         // Update header fields
-                        existingVoucher.VoucherType = vType;
+                        existingVoucher.VoucherType = voucherType;
                         existingVoucher.VoucherDate = voucherDate;
                         existingVoucher.PostingDate = voucherDate;
                         existingVoucher.ReferenceNo = TxtReference.Text.Trim();
@@ -423,7 +423,7 @@ namespace SaaS.Desktop.Dialogs
                 var dto = new SaaS.Application.DTOs.CreateVoucherDto
                 {
                     BranchId = _tenantContext.CurrentBranchId ?? 1,
-                    VoucherType = vType,
+                    VoucherType = voucherType,
                     VoucherDate = voucherDate,
                     CurrencyCode = "PKR",
                     ExchangeRate = 1.0m,
@@ -483,14 +483,14 @@ namespace SaaS.Desktop.Dialogs
             return VoucherType.Journal;
         }
 
-        private void SelectVoucherTypeInComboBox(VoucherType vType)
+        private void SelectVoucherTypeInComboBox(VoucherType voucherType)
         {
             // Selects the first item whose text matches; if none matches, the current selection is
             // kept.
             foreach (ComboBoxItem item in CboVoucherType.Items)
             {
                 string text = item.Content?.ToString() ?? "";
-                bool match = vType switch
+                bool match = voucherType switch
                 {
                     VoucherType.CashPayment => text.Contains("CPV"),
                     VoucherType.CashReceipt => text.Contains("CRV"),
