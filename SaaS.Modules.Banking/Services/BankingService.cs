@@ -97,7 +97,7 @@ public class BankingService : IBankingService
         // Only the last four characters are kept after six asterisks; a number of 123456789
         // becomes "******6789". A shorter number is kept whole, and an empty or blank number gives
         // only the asterisks.
-        var maskNumber = string.IsNullOrWhiteSpace(dto.AccountNumber)
+        var maskedNumber = string.IsNullOrWhiteSpace(dto.AccountNumber)
             ? "******"
             : "******" + dto.AccountNumber[^Math.Min(4, dto.AccountNumber.Length)..];
 
@@ -110,7 +110,7 @@ public class BankingService : IBankingService
             AccountType = dto.AccountType,
             BankName = dto.BankName,
             BranchName = dto.BranchName,
-            AccountNumberMasked = maskNumber,
+            AccountNumberMasked = maskedNumber,
             IBAN = dto.IBAN,
             SwiftCode = dto.SwiftCode,
             CurrencyCode = dto.CurrencyCode,
