@@ -20,25 +20,23 @@ public class ReportingService : IReportingService
 
     public async Task<DashboardMetricsDto> GetDashboardMetricsAsync(int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         var cashQuery = _context.BankCashAccounts.Where(b => b.AccountType == "Cash");
         var bankQuery = _context.BankCashAccounts.Where(b => b.AccountType == "Bank");
 
-        if (targetBranchId.HasValue)
+        if (branchId.HasValue)
         {
-            cashQuery = cashQuery.Where(b => b.BranchId == targetBranchId.Value);
-            bankQuery = bankQuery.Where(b => b.BranchId == targetBranchId.Value);
+            cashQuery = cashQuery.Where(b => b.BranchId == branchId.Value);
+            bankQuery = bankQuery.Where(b => b.BranchId == branchId.Value);
         }
 
-        var cashInHand = (await cashQuery.Select(b => (decimal)b.CurrentBalance).ToListAsync(cancellationToken)).Sum();
-        var bankBalance = (await bankQuery.Select(b => (decimal)b.CurrentBalance).ToListAsync(cancellationToken)).Sum();
+        var cashInHand = (await cashQuery.Select(b => b.CurrentBalance).ToListAsync(cancellationToken)).Sum();
+        var bankBalance = (await bankQuery.Select(b => b.CurrentBalance).ToListAsync(cancellationToken)).Sum();
 
         // Receivables, payables and inventory valuation ignore branchId and always cover every
         // branch, unlike cash, bank and the month figures.
-        var totalReceivables = (await _context.Customers.Select(c => (decimal)c.CurrentBalance).ToListAsync(cancellationToken)).Sum();
-        var totalPayables = (await _context.Vendors.Select(v => (decimal)v.CurrentBalance).ToListAsync(cancellationToken)).Sum();
-        var inventoryValuation = (await _context.Products.Select(p => (decimal)p.CurrentValuation).ToListAsync(cancellationToken)).Sum();
+        var totalReceivables = (await _context.Customers.Select(c => c.CurrentBalance).ToListAsync(cancellationToken)).Sum();
+        var totalPayables = (await _context.Vendors.Select(v => v.CurrentBalance).ToListAsync(cancellationToken)).Sum();
+        var inventoryValuation = (await _context.Products.Select(p => p.CurrentValuation).ToListAsync(cancellationToken)).Sum();
 
         var today = DateTime.Now;
         var startOfMonth = new DateTime(today.Year, today.Month, 1);
@@ -51,18 +49,18 @@ public class ReportingService : IReportingService
             .Include(g => g.Account)
             .Where(g => g.EntryDate >= startOfMonth && g.EntryDate <= endOfMonth);
 
-        if (targetBranchId.HasValue)
-            monthQuery = monthQuery.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            monthQuery = monthQuery.Where(g => g.BranchId == branchId.Value);
 
         // Revenue is credit minus debit and expense is debit minus credit, so reversals reduce the
         // totals rather than being counted separately.
         var monthRevenue = (await monthQuery
             .Where(g => g.Account != null && g.Account!.AccountType == AccountType.Revenue)
-            .Select(g => (decimal)(g.BaseCreditAmount - g.BaseDebitAmount))
+            .Select(g => g.BaseCreditAmount - g.BaseDebitAmount)
             .ToListAsync(cancellationToken)).Sum();
         var monthExpense = (await monthQuery
             .Where(g => g.Account != null && (g.Account!.AccountType == AccountType.Expense || g.Account!.AccountCategory == AccountCategory.CostOfSales))
-            .Select(g => (decimal)(g.BaseDebitAmount - g.BaseCreditAmount))
+            .Select(g => g.BaseDebitAmount - g.BaseCreditAmount)
             .ToListAsync(cancellationToken)).Sum();
 
         // Voucher counts, recent vouchers, top customers and the low stock lists are also
@@ -139,8 +137,6 @@ public class ReportingService : IReportingService
 
     public async Task<TrialBalanceReportDto> GetTrialBalanceReportAsync(DateTime asOfDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         // Fetch only leaf accounts (Level 4, detail accounts)
         var leafAccounts = await _context.Accounts
             .Where(a => a.Level == AccountLevel.Detail && a.IsActive)
@@ -150,8 +146,8 @@ public class ReportingService : IReportingService
         var transactionsQuery = _context.GeneralLedgerEntries
             .Where(g => g.EntryDate <= asOfDate);
 
-        if (targetBranchId.HasValue)
-            transactionsQuery = transactionsQuery.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            transactionsQuery = transactionsQuery.Where(g => g.BranchId == branchId.Value);
 
         // Rows are fetched and summed in memory instead of grouped in SQL, so memory use grows
         // with the number of ledger entries up to asOfDate.
@@ -159,8 +155,8 @@ public class ReportingService : IReportingService
             .Select(g => new
             {
                 g.AccountId,
-                Debit = (decimal)g.BaseDebitAmount,
-                Credit = (decimal)g.BaseCreditAmount
+                Debit = g.BaseDebitAmount,
+                Credit = g.BaseCreditAmount
             })
             .ToListAsync(cancellationToken);
 
@@ -256,7 +252,7 @@ public class ReportingService : IReportingService
         return new TrialBalanceReportDto
         {
             TenantName = _tenantContext.TenantName,
-            BranchName = targetBranchId.HasValue ? _tenantContext.CurrentBranchName : "All Branches (Company-Wide)",
+            BranchName = branchId.HasValue ? _tenantContext.CurrentBranchName : "All Branches (Company-Wide)",
             AsOfDate = asOfDate,
             CurrencyCode = _tenantContext.BaseCurrencyCode,
             Items = reportItems
@@ -265,8 +261,6 @@ public class ReportingService : IReportingService
 
     public async Task<GeneralLedgerReportDto> GetGeneralLedgerReportAsync(int accountId, DateTime fromDate, DateTime toDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         // Throws KeyNotFoundException for an unknown accountId; an inactive or non-detail account
         // is still reported.
         var account = await _context.Accounts.FirstOrDefaultAsync(a => a.Id == accountId, cancellationToken);
@@ -277,12 +271,12 @@ public class ReportingService : IReportingService
         var priorEntriesQuery = _context.GeneralLedgerEntries
             .Where(g => g.AccountId == accountId && g.EntryDate < fromDate);
 
-        if (targetBranchId.HasValue)
-            priorEntriesQuery = priorEntriesQuery.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            priorEntriesQuery = priorEntriesQuery.Where(g => g.BranchId == branchId.Value);
 
         // Prior debits and credits are fetched as two separate queries over the same filter.
-        var priorDebit = (await priorEntriesQuery.Select(g => (decimal)g.BaseDebitAmount).ToListAsync(cancellationToken)).Sum();
-        var priorCredit = (await priorEntriesQuery.Select(g => (decimal)g.BaseCreditAmount).ToListAsync(cancellationToken)).Sum();
+        var priorDebit = (await priorEntriesQuery.Select(g => g.BaseDebitAmount).ToListAsync(cancellationToken)).Sum();
+        var priorCredit = (await priorEntriesQuery.Select(g => g.BaseCreditAmount).ToListAsync(cancellationToken)).Sum();
 
         decimal openingBalance;
         if (account.AccountType == AccountType.Asset || account.AccountType == AccountType.Expense)
@@ -302,8 +296,8 @@ public class ReportingService : IReportingService
         var query = _context.GeneralLedgerEntries
             .Where(g => g.AccountId == accountId && g.EntryDate >= fromDate && g.EntryDate <= toDate);
 
-        if (targetBranchId.HasValue)
-            query = query.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            query = query.Where(g => g.BranchId == branchId.Value);
 
         // Ordering by Id after EntryDate makes the running balance deterministic for entries on
         // the same date.
@@ -358,14 +352,12 @@ public class ReportingService : IReportingService
 
     public async Task<ProfitAndLossReportDto> GetProfitAndLossReportAsync(DateTime fromDate, DateTime toDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         var query = _context.GeneralLedgerEntries
             .Include(g => g.Account)
             .Where(g => g.EntryDate >= fromDate && g.EntryDate <= toDate);
 
-        if (targetBranchId.HasValue)
-            query = query.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            query = query.Where(g => g.BranchId == branchId.Value);
 
         // Entries without an Account are dropped from the statement totals.
         var groupedQuery = query
@@ -377,8 +369,8 @@ public class ReportingService : IReportingService
                 Name = g.Account!.Name,
                 AccountType = g.Account!.AccountType,
                 AccountCategory = g.Account!.AccountCategory,
-                Debit = (decimal)g.BaseDebitAmount,
-                Credit = (decimal)g.BaseCreditAmount
+                Debit = g.BaseDebitAmount,
+                Credit = g.BaseCreditAmount
             });
 
         // Now group in memory using standard LINQ
@@ -455,14 +447,12 @@ public class ReportingService : IReportingService
 
     public async Task<BalanceSheetReportDto> GetBalanceSheetReportAsync(DateTime asOfDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         var query = _context.GeneralLedgerEntries
             .Include(g => g.Account)
             .Where(g => g.EntryDate <= asOfDate);
 
-        if (targetBranchId.HasValue)
-            query = query.Where(g => g.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            query = query.Where(g => g.BranchId == branchId.Value);
 
         var groupedQuery = query
             .Where(g => g.Account != null)
@@ -473,8 +463,8 @@ public class ReportingService : IReportingService
                 Name = g.Account!.Name,
                 AccountType = g.Account!.AccountType,
                 AccountCategory = g.Account!.AccountCategory,
-                Debit = (decimal)g.BaseDebitAmount,
-                Credit = (decimal)g.BaseCreditAmount
+                Debit = g.BaseDebitAmount,
+                Credit = g.BaseCreditAmount
             });
 
         // Now group in memory using standard LINQ
@@ -585,14 +575,12 @@ public class ReportingService : IReportingService
 
     public async Task<List<AgingBucketDto>> GetCustomerAgingReportAsync(DateTime asOfDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         var invoicesQuery = _context.SalesInvoices
             .Include(i => i.Customer)
             .Where(i => i.InvoiceDate <= asOfDate && (i.Status == InvoiceStatus.Confirmed || i.Status == InvoiceStatus.PartiallyPaid) && i.BalanceDue > 0);
 
-        if (targetBranchId.HasValue)
-            invoicesQuery = invoicesQuery.Where(i => i.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            invoicesQuery = invoicesQuery.Where(i => i.BranchId == branchId.Value);
 
         var invoices = await invoicesQuery.ToListAsync(cancellationToken);
 
@@ -640,14 +628,12 @@ public class ReportingService : IReportingService
 
     public async Task<List<AgingBucketDto>> GetVendorAgingReportAsync(DateTime asOfDate, int? branchId = null, CancellationToken cancellationToken = default)
     {
-        var targetBranchId = branchId;
-
         var billsQuery = _context.PurchaseBills
             .Include(b => b.Vendor)
             .Where(b => b.BillDate <= asOfDate && (b.Status == BillStatus.Confirmed || b.Status == BillStatus.PartiallyPaid) && b.BalanceDue > 0);
 
-        if (targetBranchId.HasValue)
-            billsQuery = billsQuery.Where(b => b.BranchId == targetBranchId.Value);
+        if (branchId.HasValue)
+            billsQuery = billsQuery.Where(b => b.BranchId == branchId.Value);
 
         var bills = await billsQuery.ToListAsync(cancellationToken);
 
