@@ -1,0 +1,7 @@
+using SaaS.Domain.Common;
+
+namespace SaaS.Domain.Entities.Core;
+
+public class ActivationKey : BaseEntity
+{
+}

@@ -1,0 +1,7 @@
+using SaaS.Domain.Common;
+
+namespace SaaS.Domain.Entities.Finance;
+
+public class Currency : BaseEntity
+{
+}
